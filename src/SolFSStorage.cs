@@ -1,0 +1,1455 @@
+using System;
+using System.ComponentModel;
+using System.Collections;
+using System.Text;
+using System.Runtime.InteropServices;
+
+namespace SolFS
+{
+	/// <summary>
+	/// Represents a Solid File System Storage
+	/// </summary>
+	public partial class SolFSStorage : System.ComponentModel.Component
+	{
+		/// <summary>
+		/// Static table of storages, created in the static constructor; StorageCurHash starts at 1.
+		/// </summary>
+		public static System.Collections.Hashtable Storages;
+		public static int StorageCurHash;
+		protected int m_Storage;
+		protected int thisHashInt;
+		protected bool m_Active;
+		protected bool m_Closed;
+		protected bool m_ReadOnly;
+		protected bool m_FixedSize;
+		protected bool m_UseTransactions;
+		protected bool m_UseAccessTime;
+		protected bool m_CaseSensitive;
+		protected ushort m_PathSeparator;
+		protected string m_FileName;
+		protected string m_Logo;
+		protected string m_FilesPassword;
+		protected string m_StoragePassword;
+		protected SolFSEncryption m_FilesEncryption;
+		protected SolFSEncryption m_StorageEncryption;
+		protected SolFSCompression m_Compression;
+		protected uint m_AutoCompact;
+		protected uint m_PageSize;
+		protected uint m_CompressionLevel;
+		protected SolFSCreateFileEvent FOnCreateFile;
+		protected SolFSOpenFileEvent FOnOpenFile;
+		protected SolFSCloseFileEvent FOnCloseFile;
+		protected SolFSFlushFileEvent FOnFlushFile;
+		protected SolFSDeleteFileEvent FOnDeleteFile;
+		protected SolFSGetFileSizeEvent FOnGetFileSize;
+		protected SolFSSetFileSizeEvent FOnSetFileSize;
+		protected SolFSSeekFileEvent FOnSeekFile;
+		protected SolFSReadFileEvent FOnReadFile;
+		protected SolFSWriteFileEvent FOnWriteFile;
+		protected SolFSCalculateHashEvent FOnCalculateHash;
+		protected SolFSValidateHashEvent FOnValidateHash;
+		protected SolFSCryptDataEvent FOnEncryptData;
+		protected SolFSCryptDataEvent FOnDecryptData;
+		protected SolFSCompressDataEvent FOnCompressData;
+		protected SolFSDecompressDataEvent FOnDecompressData;
+		protected SolFSProgressEvent FOnProgress;
+
+		protected string getSeparatorString()
+		{
+			return new string ((char)m_PathSeparator, 1);
+		}
+		
+		/// <summary>
+		/// U1 marshals the bool as a single byte for the native caller.
+		/// </summary>
+		[return: MarshalAs(UnmanagedType.U1)]
+		protected bool IsCB()
+		{
+    	// True if any file-access callback is set; setting only one of them is enough to select
+    	// the callback path.
+    	if (FOnCreateFile == null && 
+    			FOnOpenFile == null	&& 
+    			FOnDeleteFile == null && 
+    			FOnCloseFile == null &&
+    			FOnFlushFile == null &&
+    			FOnSeekFile == null &&
+    			FOnGetFileSize == null &&
+    			FOnSetFileSize == null &&
+    			FOnReadFile == null &&
+    			FOnWriteFile == null)
+    		{
+    		return false;
+    	}
+    	else
+    	{
+    		return true;
+    	}
+    }
+    
+		[return: MarshalAs(UnmanagedType.U1)]
+		protected bool IsEncryptionCB()
+		{
+    	// True if any hash or encryption callback is set.
+    	if (FOnCalculateHash == null && 
+    			FOnValidateHash == null && 
+    			FOnEncryptData == null && 
+    			FOnDecryptData == null)
+    		{
+    		return false;
+    	}
+    	else
+    	{
+    		return true;
+    	}
+    }
+    
+		[return: MarshalAs(UnmanagedType.U1)]
+		protected bool IsCompressionCB()
+		{
+    	// True if either compression callback is set.
+    	if (FOnCompressData == null && 
+    			FOnDecompressData == null)
+    		{
+    		return false;
+    	}
+    	else
+    	{
+    		return true;
+    	}
+    }
+    
+		/// <summary>
+		/// Passes the key to the native library as an ASCII byte buffer with no trailing zero, so
+		/// exactly Key.Length bytes are copied. A null key throws before any memory is allocated.
+		/// Characters outside ASCII are encoded as '?'.
+		/// </summary>
+		public static void SetRegistrationKey(string Key)
+
+		{
+			
+			unsafe
+			{
+																// Creates an ASCII-encoded representation of the key
+		int len = Key.Length;
+		// Every character needs a byte
+		sbyte *KeyPtr;
+		byte[] bytes = new byte[len];
+		for (int i = 0; i < len; i++)
+		bytes[i] = 0;
+		Encoding.ASCII.GetBytes(Key,0,len,bytes,0);
+		// This memory is unmanaged, so it is released in the finally block even when CheckError
+		// throws.
+		KeyPtr = (sbyte *)Module.malloc((UInt32)len);
+		try
+		{
+			IntPtr KeyPtrLocal = new System.IntPtr(KeyPtr);
+								// Copies the unmanaged string to the (empty) allocated memory
+			Marshal.Copy (bytes, 0, KeyPtrLocal, len);
+																// Call the import library
+		Module.CheckError(Module.StorageSetRegistrationKey (KeyPtr));
+		}
+		finally
+		{
+																// Gets rid of the unmanaged allocated bytes
+		Module.free(KeyPtr);
+		}
+			}
+		}
+		
+		/// <summary>
+		/// Checks the file named by FileName. It is allowed only on a component that has not been
+		/// closed and while no storage is open.
+		/// </summary>
+		[return: MarshalAs(UnmanagedType.U1)]
+		public bool IsSolFSStorage()
+
+		{
+																// Make sure that the component has not been closed
+				CheckClosed();
+																// Make sure that the storage is not currently open
+				CheckNotActive();
+																// Call the import library
+				return IsSolFSStorage(m_FileName);
+		}
+		
+		/// <summary>
+		/// Runs on the closed file named by FileName, using the current PageSize and
+		/// StoragePassword. The Flags argument is not passed on; 0 is sent instead.
+		/// </summary>
+		public void CheckAndRepair(int Flags)
+
+		{
+																// Make sure that the component has not been closed
+				CheckClosed();
+																// Make sure that the storage is not currently open
+				CheckNotActive();
+																// Call the import library
+				CheckAndRepair(m_FileName, 0, (int)m_PageSize, m_StoragePassword);
+		}
+		
+		/// <summary>
+		/// Static, so it works without an instance. A null fileName sends a null pointer, and each
+		/// BSTR is freed in the finally block whether or not the native call fails.
+		/// </summary>
+		public static void FormatFixedSize(string fileName, long fileSize, int pageSize, string logo, int flags)
+
+		{
+
+			unsafe
+			{
+				ushort *FileNamePtr;
+				ushort *LogoPtr;
+				if (fileName == null)
+				FileNamePtr = null;
+				else
+				{
+					IntPtr FileNamePtrLocal = System.Runtime.InteropServices.Marshal.StringToBSTR(fileName);
+					FileNamePtr = (ushort *)FileNamePtrLocal.ToPointer();
+				}
+				// The logo pointer depends on fileName being null, not on logo.
+				if (fileName == null)
+				LogoPtr = null;
+				else
+				{
+					IntPtr LogoPtrLocal = System.Runtime.InteropServices.Marshal.StringToBSTR(logo);
+					LogoPtr = (ushort *)LogoPtrLocal.ToPointer();
+				}
+
+				try
+				{
+																// Call the import library
+		Module.CheckError(Module.StorageFormatFixedSize(FileNamePtr, (ulong)fileSize, (uint)pageSize, LogoPtr, (uint)flags, 0, 0));
+				}
+				finally
+				{
+					if (FileNamePtr != null) 
+					{
+						IntPtr FileNamePtrLocal = new System.IntPtr(FileNamePtr);
+						System.Runtime.InteropServices.Marshal.FreeBSTR (FileNamePtrLocal);
+					}
+					if (LogoPtr != null) 
+					{
+						IntPtr LogoPtrLocal = new System.IntPtr(LogoPtr);
+						System.Runtime.InteropServices.Marshal.FreeBSTR (LogoPtrLocal);
+					}
+				}
+			}
+		}
+		
+		/// <summary>
+		/// Restores every setting to its default. Path separator 92 is '\', page size is 512 and
+		/// AutoCompact is 25. m_Storage 0 means no storage is open, and Close relies on this.
+		/// </summary>
+		public void Init()
+
+		{
+																// Default Values
+				m_ReadOnly = false;
+				m_UseTransactions = false;
+				m_UseAccessTime = false;
+				m_PathSeparator = 92;
+				m_FileName = System.String.Empty;
+				m_Logo = System.String.Empty;
+				m_FilesPassword = System.String.Empty;
+				m_StoragePassword = System.String.Empty;
+				m_FilesEncryption = SolFSEncryption.ecNoEncryption;
+				m_StorageEncryption = SolFSEncryption.ecNoEncryption;
+				m_Compression = SolFSCompression.crNoCompression;
+				m_AutoCompact = 25;
+				m_PageSize = 512;
+				m_CompressionLevel = 0;
+				m_FixedSize = false;
+				m_CaseSensitive = true;
+				m_Closed = false;
+				thisHashInt = -1;
+				m_Storage = 0;
+				FOnCreateFile = null;
+				FOnOpenFile = null;
+				FOnCloseFile = null;
+				FOnFlushFile = null;
+				FOnDeleteFile = null;
+				FOnGetFileSize = null;
+				FOnSetFileSize = null;
+				FOnSeekFile = null;
+				FOnReadFile = null;
+				FOnWriteFile = null;
+				FOnCalculateHash = null;
+				FOnValidateHash = null;
+				FOnEncryptData = null;
+				FOnDecryptData = null;
+				FOnCompressData = null;
+				FOnDecompressData = null;
+		}
+		
+		/// <summary>
+		/// Creates the storage
+		/// </summary>
+		public SolFSStorage(System.String fileName, bool overwrite, 
+												int pageSize, bool useTransactions, bool useAccessTime,
+												ushort pathSeparator, System.String logo,
+												SolFSCreateFileEvent OnCreateFile, 
+												SolFSOpenFileEvent OnOpenFile, 
+												SolFSCloseFileEvent OnCloseFile, 
+												SolFSFlushFileEvent OnFlushFile, 
+												SolFSDeleteFileEvent OnDeleteFile, 
+												SolFSGetFileSizeEvent OnGetFileSize, 
+												SolFSSetFileSizeEvent OnSetFileSize, 
+												SolFSSeekFileEvent OnSeekFile, 
+												SolFSReadFileEvent OnReadFile, 
+												SolFSWriteFileEvent OnWriteFile)
+		{
+			// Init runs first so that the arguments written after it override the defaults instead
+			// of being reset.
+			Init();
+			
+			this.m_UseTransactions = useTransactions;
+			this.m_UseAccessTime = useAccessTime;
+			this.m_PathSeparator = pathSeparator;
+			
+			this.FOnCreateFile=OnCreateFile;
+			this.FOnOpenFile=OnOpenFile;
+			this.FOnCloseFile=OnCloseFile;
+			this.FOnFlushFile=OnFlushFile;
+			this.FOnDeleteFile=OnDeleteFile;
+			this.FOnGetFileSize=OnGetFileSize;
+			this.FOnSetFileSize=OnSetFileSize;
+			this.FOnSeekFile=OnSeekFile;
+			this.FOnReadFile=OnReadFile;
+			this.FOnWriteFile=OnWriteFile;
+			
+			// The callbacks are stored before CheckCB and CreateCB run, so those calls can see
+			// them.
+			CheckCB();
+			CreateCB(fileName, overwrite, pageSize, logo);
+		}
+
+		/// <summary>
+		/// Opens the storage
+		/// </summary>
+		public SolFSStorage(System.String fileName, bool useTransactions, 
+                        bool useAccessTime, ushort pathSeparator, bool readOnly,
+												SolFSCreateFileEvent OnCreateFile, 
+												SolFSOpenFileEvent OnOpenFile, 
+												SolFSCloseFileEvent OnCloseFile, 
+												SolFSFlushFileEvent OnFlushFile, 
+												SolFSDeleteFileEvent OnDeleteFile, 
+												SolFSGetFileSizeEvent OnGetFileSize, 
+												SolFSSetFileSizeEvent OnSetFileSize, 
+												SolFSSeekFileEvent OnSeekFile, 
+												SolFSReadFileEvent OnReadFile, 
+												SolFSWriteFileEvent OnWriteFile)
+		{
+
+			Init();
+			
+			this.m_UseTransactions = useTransactions;
+			this.m_UseAccessTime = useAccessTime;
+			this.m_PathSeparator = pathSeparator;
+			this.m_ReadOnly = readOnly;
+
+			this.FOnCreateFile=OnCreateFile;
+			this.FOnOpenFile=OnOpenFile;
+			this.FOnCloseFile=OnCloseFile;
+			this.FOnFlushFile=OnFlushFile;
+			this.FOnDeleteFile=OnDeleteFile;
+			this.FOnGetFileSize=OnGetFileSize;
+			this.FOnSetFileSize=OnSetFileSize;
+			this.FOnSeekFile=OnSeekFile;
+			this.FOnReadFile=OnReadFile;
+			this.FOnWriteFile=OnWriteFile;
+			
+			// The callbacks are stored before CheckCB and OpenCB run, so those calls can see them.
+			CheckCB();
+			OpenCB(fileName);
+		}
+		
+		/// <summary>
+		/// Creates the storage
+		/// </summary>
+		public SolFSStorage(System.String fileName, bool overwrite, 
+												int pageSize, bool useTransactions, bool useAccessTime,
+												ushort pathSeparator, System.String logo)
+	
+		{
+			Init();
+			
+			this.m_UseTransactions = useTransactions;
+			this.m_UseAccessTime = useAccessTime;
+			this.m_PathSeparator = pathSeparator;
+			
+			Create(fileName, overwrite, pageSize, logo);
+		}
+
+		/// <summary>
+		/// Opens the storage
+		/// </summary>
+		public SolFSStorage(System.String fileName, bool useTransactions, 
+				bool useAccessTime, ushort pathSeparator, bool openReadOnly): base()
+		{
+
+			Init();
+			
+			this.m_UseTransactions = useTransactions;
+			this.m_UseAccessTime = useAccessTime;
+			this.m_PathSeparator = pathSeparator;
+			m_Closed = false;
+			
+			thisHashInt = -1;
+			// Read-only opening goes through OpenReadOnly, not through the m_ReadOnly flag.
+			if (openReadOnly)
+			{
+				OpenReadOnly(fileName)	;	
+			}
+			else
+			{
+				Open(fileName);
+			}
+		}
+
+		/// <summary>
+		/// Opens the storage
+		/// </summary>
+		public SolFSStorage(System.String fileName, bool useTransactions, 
+				bool useAccessTime, ushort pathSeparator)
+		{
+
+			Init();
+			
+			this.m_UseTransactions = useTransactions;
+			this.m_UseAccessTime = useAccessTime;
+			this.m_PathSeparator = pathSeparator;
+			
+			Open(fileName);
+			return ;
+		}
+
+		/// <summary>
+		/// Initializes a new SolFSStorage instance given its container
+		/// </summary>
+		public SolFSStorage(System.ComponentModel.IContainer container)
+		{
+
+			// Adding to the container lets the container dispose this component together with its
+			// other components.
+			Init();
+			// Required for Windows.Forms Class Composition Designer support
+			container.Add(this);
+		}
+
+		/// <summary>
+		/// Initializes a new SolFSStorage instance
+		/// </summary>
+		public SolFSStorage()
+		{
+						// Required for Windows.Forms Class Composition Designer support
+			Init();
+		}
+
+		/// <summary>
+		/// Safe to call more than once; when m_Storage is 0 nothing happens. The handle is cleared
+		/// only if StorageClose succeeds, because CheckError throws before the reset.
+		/// </summary>
+		public virtual void Close()
+		{
+			if (m_Storage != 0)
+			{
+								// Call the import library
+		Module.CheckError(Module.StorageClose(m_Storage));
+				m_Storage = 0;
+				m_Active = false;
+			}
+		}
+
+		/// <summary>
+		/// Each file and directory operation below first requires a component that has not been
+		/// closed and an open storage. The name is then passed as a BSTR that is freed in finally.
+		/// </summary>
+		public void DeleteFile(string fileName)
+		{
+						// See if the conditions are met to make this call acceptable
+			CheckClosed();
+			CheckActive();
+			
+			unsafe
+			{
+				ushort *fileNameLocal;
+				if (fileName == null)
+				fileNameLocal = null;
+				else
+				{
+					IntPtr fileNameLocalLocal = Marshal.StringToBSTR(fileName);
+					fileNameLocal = (ushort *)fileNameLocalLocal.ToPointer();
+				}
+				try
+				{
+																// Call the import library
+		Module.CheckError(Module.StorageDeleteFile(m_Storage, fileNameLocal));
+				}
+				finally
+				{
+					// Unlike SetFileAttributes, this frees without a null check, so a null
+					// fileName reaches FreeBSTR with a null pointer.
+					IntPtr fileNameLocalLocal = new System.IntPtr(fileNameLocal);
+					Marshal.FreeBSTR (fileNameLocalLocal);
+				}
+			}
+		}
+
+		public void CreateDirectory(string directory)
+		{
+			
+						// See if the conditions are met to make this call acceptable
+			CheckClosed();
+			CheckActive();
+			
+			unsafe
+			{
+				ushort *directoryLocal;
+				if (directory == null)
+				directoryLocal = null;
+				else
+				{
+					IntPtr directoryLocalLocal = Marshal.StringToBSTR(directory);
+					directoryLocal = (ushort *)directoryLocalLocal.ToPointer();
+				}
+				try
+				{
+																// Call the import library
+		Module.CheckError(Module.StorageCreateDirectory(m_Storage, directoryLocal));
+				}
+				finally
+				{
+					IntPtr directoryLocalLocal = new System.IntPtr(directoryLocal);
+					Marshal.FreeBSTR (directoryLocalLocal);
+				}
+			}
+		}
+
+		public void DeleteDirectory(string directory)
+		{
+						// See if the conditions are met to make this call acceptable
+			CheckClosed();
+			CheckActive();
+			
+			unsafe
+			{
+				ushort *directoryLocal;
+				if (directory == null)
+				directoryLocal = null;
+				else
+				{
+					IntPtr directoryLocalLocal = Marshal.StringToBSTR(directory);
+					directoryLocal = (ushort *)directoryLocalLocal.ToPointer();
+				}
+				try
+				{
+																// Call the import library
+		Module.CheckError(Module.StorageDeleteDirectory(m_Storage, directoryLocal));
+				}
+				finally
+				{
+					IntPtr directoryLocalLocal = new System.IntPtr(directoryLocal);
+					Marshal.FreeBSTR (directoryLocalLocal);
+				}
+			}
+		}
+
+		/// <summary>
+		/// Creates every missing directory along the path in a single native call.
+		/// </summary>
+		public void ForceCreateDirectories(string path)
+		{
+
+						// See if the conditions are met to make this call acceptable
+			CheckClosed();
+			CheckActive();
+
+			unsafe
+			{
+				ushort *pathLocal;
+				if (path == null)
+				pathLocal = null;
+				else
+				{
+					IntPtr pathLocalLocal = Marshal.StringToBSTR(path);
+					pathLocal = (ushort *)pathLocalLocal.ToPointer();
+				}
+				try
+				{
+																// Call the import library
+		Module.CheckError(Module.StorageForceCreateDirectories(m_Storage, pathLocal));
+				}
+				finally
+				{
+					IntPtr pathLocalLocal = new System.IntPtr(pathLocal);
+					Marshal.FreeBSTR (pathLocalLocal);
+				}
+			}
+		}
+
+		public void SetFileAttributes(string fileName, int attributes)
+		{
+																// See if the conditions are met to make this call acceptable
+			CheckClosed();
+			CheckActive();
+			
+			unsafe
+			{
+				ushort *fileNameLocal;
+				if (fileName == null)
+				fileNameLocal = null;
+				else
+				{
+					IntPtr fileNameLocalLocal = Marshal.StringToBSTR(fileName);
+					fileNameLocal = (ushort *)fileNameLocalLocal.ToPointer();
+				}
+				try
+				{
+																// Call the import library
+		Module.CheckError(Module.StorageSetFileAttributes(m_Storage, fileNameLocal, (uint)attributes));
+				}
+				finally
+				{
+					if (fileNameLocal != null)
+					{
+						IntPtr fileNameLocalLocal = new System.IntPtr(fileNameLocal);
+						Marshal.FreeBSTR (fileNameLocalLocal);
+					}
+				}
+			}
+		}
+
+		/// <summary>
+		/// Copies TagDataSize bytes from TagData into unmanaged memory. TagData must hold at least
+		/// that many bytes, or Marshal.Copy throws. TagID is narrowed to 16 bits and TagDataSize is
+		/// cast to uint. The unmanaged buffer is freed in the outer finally block, even if
+		/// converting the name fails.
+		/// </summary>
+		public void SetFileTag(string fileName, int TagID, byte[] TagData, int TagDataSize)
+		{
+						// Make sure that the component is opened
+			CheckClosed();
+			CheckActive();
+			
+			unsafe
+			{
+				sbyte *localTagData;
+				localTagData = (sbyte *) Module.malloc((uint)TagDataSize);
+				try 
+				{
+					IntPtr localTagDataLocal = new System.IntPtr(localTagData);
+					// Copies the unmanaged string to the (empty) allocated memory
+					Marshal.Copy (TagData, 0, localTagDataLocal, TagDataSize);
+
+					ushort *fileNameLocal;
+					if (fileName == null)
+					fileNameLocal = null;
+					else
+					{
+						IntPtr fileNameLocalLocal = Marshal.StringToBSTR(fileName);
+						fileNameLocal = (ushort *)fileNameLocalLocal.ToPointer();
+					}
+					try
+					{
+								// Call the import library
+					Module.CheckError(Module.StorageSetFileTag(m_Storage, fileNameLocal, (ushort)TagID, (void *)localTagData, (uint)TagDataSize));
+					}
+					finally
+					{
+						if (fileNameLocal != null)
+						{
+							IntPtr fileNameLocalLocal = new System.IntPtr(fileNameLocal);
+							Marshal.FreeBSTR (fileNameLocalLocal);
+						}
+					}
+				}
+				finally
+				{
+								// Gets rid of the unmanaged allocated bytes
+								Module.free(localTagData);
+				}
+			}
+		}
+		
+		/// <summary>
+		/// TagID is narrowed to 16 bits, so only its low bits reach the native call.
+		/// </summary>
+		public void DeleteFileTag(string fileName, int TagID)
+		{
+						// Make sure that the component is opened
+			CheckClosed();
+			CheckActive();
+			
+			unsafe
+			{
+				ushort *fileNameLocal;
+				if (fileName == null)
+				fileNameLocal = null;
+				else
+				{
+					IntPtr fileNameLocalLocal = Marshal.StringToBSTR(fileName);
+					fileNameLocal = (ushort *)fileNameLocalLocal.ToPointer();
+				}
+				try
+				{
+					Module.CheckError(Module.StorageDeleteFileTag(m_Storage, fileNameLocal, (ushort)TagID));
+				}
+				finally
+				{
+					if (fileNameLocal != null)
+					{
+						IntPtr fileNameLocalLocal = new System.IntPtr(fileNameLocal);
+						Marshal.FreeBSTR (fileNameLocalLocal);
+					}
+				}
+			}
+		}
+		
+		/// <summary>
+		/// Local times are converted to UTC before the OLE date conversion, so the stored value is
+		/// UTC. A DateTime already marked Utc is left unchanged.
+		/// </summary>
+		public void SetFileCreationTime(string fileName, System.DateTime Value)
+		{
+
+						// Make sure that the component has not been closed
+			CheckClosed();
+						// Make sure that the component is opened
+			CheckActive();
+
+			unsafe
+			{
+				System.DateTime CorrectedDateTime = Value.ToUniversalTime();
+				double localValue = CorrectedDateTime.ToOADate();
+
+				ushort *fileNameLocal;
+				if (fileName == null)
+				fileNameLocal = null;
+				else
+				{
+					IntPtr fileNameLocalLocal = Marshal.StringToBSTR(fileName);
+					fileNameLocal = (ushort *)fileNameLocalLocal.ToPointer();
+				}
+				try
+				{
+																// Call the import library
+			Module.CheckError(Module.StorageSetFileCreationTime(m_Storage, fileNameLocal, localValue));
+				}
+				finally
+				{
+					IntPtr fileNameLocalLocal = new System.IntPtr(fileNameLocal);
+					Marshal.FreeBSTR (fileNameLocalLocal);
+				}
+			}
+		}
+		
+		public void SetFileModificationTime(string fileName, System.DateTime Value)
+		{
+
+						// Make sure that the component has not been closed
+			CheckClosed();
+						// Make sure that the component is opened
+			CheckActive();
+
+			unsafe
+			{
+				System.DateTime CorrectedDateTime = Value.ToUniversalTime();
+				double localValue = CorrectedDateTime.ToOADate();
+
+				ushort *fileNameLocal;
+				if (fileName == null)
+				fileNameLocal = null;
+				else
+				{
+					IntPtr fileNameLocalLocal = Marshal.StringToBSTR(fileName);
+					fileNameLocal = (ushort *)fileNameLocalLocal.ToPointer();
+				}
+				try
+				{
+																// Call the import library
+		Module.CheckError(Module.StorageSetFileModificationTime(m_Storage, fileNameLocal, localValue));
+				}
+				finally
+				{
+					IntPtr fileNameLocalLocal = new System.IntPtr(fileNameLocal);
+					Marshal.FreeBSTR (fileNameLocalLocal);
+				}
+			}
+		}
+		
+		public void SetFileLastAccessTime(string fileName, System.DateTime Value)
+		{
+
+						// Make sure that the component has not been closed
+			CheckClosed();
+						// Make sure that the component is opened
+			CheckActive();
+
+			unsafe
+			{
+				System.DateTime CorrectedDateTime = Value.ToUniversalTime();
+				double localValue = CorrectedDateTime.ToOADate();
+
+				ushort *fileNameLocal;
+				if (fileName == null)
+				fileNameLocal = null;
+				else
+				{
+					IntPtr fileNameLocalLocal = Marshal.StringToBSTR(fileName);
+					fileNameLocal = (ushort *)fileNameLocalLocal.ToPointer();
+				}
+				try
+				{
+																// Call the import library
+		Module.CheckError(Module.StorageSetFileLastAccessTime(m_Storage, fileNameLocal, localValue));
+				}
+				finally
+				{
+					IntPtr fileNameLocalLocal = new System.IntPtr(fileNameLocal);
+					Marshal.FreeBSTR (fileNameLocalLocal);
+				}
+			}
+		}
+
+		/// <summary>
+		/// Returns -1 for a null name or when no separator is found; otherwise returns the index of
+		/// the last separator.
+		/// </summary>
+		public int LastPathSeparator(string fileName)
+		{
+			if (fileName == null)
+				return -1;
+			return fileName.LastIndexOf((char)m_PathSeparator);
+		}
+
+		/// <summary>
+		/// A null or empty input returns just the separator; a trailing separator is never doubled.
+		/// Example with '\': "a" gives "a\" and "a\" stays "a\".
+		/// </summary>
+		public string AddLastPathSeparator(string fileName)
+		{
+				if (!(fileName == null) && fileName.Length > 0)
+				{
+								// If the last character in the string is a PathSeparator
+						if (fileName.EndsWith(this.getSeparatorString()))
+						{
+								// Nothing to add
+										return (string) fileName.Clone();
+						}
+								// Add the PathSeparator
+						System.Text.StringBuilder FileNameCalcBuilder = new System.Text.StringBuilder(fileName);
+						FileNameCalcBuilder.Append ((char)m_PathSeparator);
+						string FileNameCalc = FileNameCalcBuilder.ToString();
+						return FileNameCalc;
+				}
+				else
+				{
+						return this.getSeparatorString();
+				}
+		}
+
+		/// <summary>
+		/// A separator at index 0 also gives empty. Example: "\a\b.txt" gives "\a", while "\b.txt"
+		/// gives "".
+		/// </summary>
+		public string ExtractFileDir(string fileName)
+		{
+				// Find the last position of the path separator
+				int SeparatorPos =LastPathSeparator(fileName);
+				// If found the last one, and it is not at the beginning
+				if (SeparatorPos != -1 && SeparatorPos != 0)
+				{
+						// Return a substring
+						return fileName.Substring(0, SeparatorPos);
+				}
+				else
+				{
+						// Otherwise, returns empty string
+						return System.String.Empty;
+				}
+		}
+		
+		/// <summary>
+		/// Like ExtractFileDir, but keeps the trailing separator. Example: "\a\b.txt" gives "\a\".
+		/// </summary>
+		public string ExtractFilePath(string fileName)
+		{
+				// Find the last position of the path separator
+				int SeparatorPos =LastPathSeparator(fileName);
+				// If found the last one, and it is not at the beginning
+				if (SeparatorPos != -1 && SeparatorPos != 0)
+				{
+						// Return a substring
+						return fileName.Substring(0, SeparatorPos + 1);
+				}
+				else
+				{
+						// Otherwise, returns empty string
+						return System.String.Empty;
+				}
+		}
+		
+		/// <summary>
+		/// Returns the text after the last separator. A name with no separator gives "", not the
+		/// whole name. Example: "\a\b.txt" gives "b.txt".
+		/// </summary>
+		public string ExtractFileName(string fileName)
+		{
+				// Find the last position of the path separator
+				int SeparatorPos =LastPathSeparator(fileName);
+				// If found the last one
+				if (SeparatorPos != -1)
+				{
+						// Return a substring
+						return fileName.Substring(SeparatorPos + 1, fileName.Length - SeparatorPos - 1);
+				}
+				else
+				{
+						// Otherwise, returns empty string
+						return System.String.Empty;
+				}
+		}
+
+		public bool Active 
+		{
+			[return: MarshalAs(UnmanagedType.U1)]
+			get
+			{
+				return m_Active;
+			}
+		}
+
+		public virtual bool FixedSize 
+		{
+			[return: MarshalAs(UnmanagedType.U1)]
+			get
+			{
+				CheckClosed();
+				return m_FixedSize;
+			}
+		}
+
+		public virtual bool CaseSensitive 
+		{
+			[return: MarshalAs(UnmanagedType.U1)]
+			get
+			{
+				return m_CaseSensitive;
+			}
+			[param: MarshalAs(UnmanagedType.U1)]
+			set
+			{
+				CheckClosed();
+				m_CaseSensitive = value;
+			}
+		}
+		
+		/// <summary>
+		/// The value is applied to the native storage immediately if one is open. It is recorded
+		/// only after the native call succeeds.
+		/// </summary>
+		public virtual uint AutoCompact
+		{
+			set
+			{
+				CheckClosed();
+				if(m_Active)
+				{
+					Module.CheckError(Module.StorageSetAutoCompact(m_Storage, value));
+				}
+				m_AutoCompact= value;	
+			}
+		}
+		
+		public SolFSCompression Compression 
+		{
+			get
+			{
+				return m_Compression;
+			}
+			set
+			{
+				CheckClosed();
+				m_Compression = value;
+			}
+		}
+		
+		public int CompressionLevel
+		{
+			get
+			{
+				return (int) m_CompressionLevel;
+			}
+			set
+			{
+				CheckClosed();
+				m_CompressionLevel = (uint)value;
+			}
+		}
+		
+		public SolFSEncryption FilesEncryption 
+		{
+			get
+			{
+				return m_FilesEncryption;
+			}
+			set
+			{
+				CheckClosed();
+				m_FilesEncryption = value;
+			}
+		}
+		
+		public SolFSEncryption StorageEncryption 
+		{
+			get
+			{
+				return m_StorageEncryption;
+			}
+			// Storage-level settings such as this can change only while no storage is open.
+			set
+			{
+				CheckClosed();
+				CheckNotActive();
+				m_StorageEncryption = value;
+			}
+		}
+		
+		public string FileName 
+		{
+			get
+			{
+				return m_FileName;
+			}
+			set
+			{
+				CheckClosed();
+				CheckNotActive();
+				if (value != null)
+				{
+					m_FileName = (string) value.Clone();
+				}
+				else
+				{
+					m_FileName = System.String.Empty;
+				}
+			}
+		}
+		
+		public string Logo 
+		{
+			get
+			{
+				return m_Logo;
+			}
+			set
+			{
+				CheckClosed();
+				CheckNotActive();
+				if (value != null)
+				{
+					m_Logo = (string) value.Clone();
+				}
+				else
+				{
+					m_Logo = System.String.Empty;
+				}
+			}
+		}
+		
+		public int PageSize 
+		{
+			get
+			{
+				return (int) m_PageSize;
+			}
+			set
+			{
+				CheckClosed();
+				CheckNotActive();
+				m_PageSize = (uint) value;
+			}
+		}
+		
+		public string FilesPassword 
+		{
+			get
+			{
+				return m_FilesPassword;
+			}
+			// Unlike StoragePassword, this can be changed while the storage is open.
+			set
+			{
+				CheckClosed();
+				if (value != null)
+				{
+					m_FilesPassword = (string) value.Clone();
+				}
+				else
+				{
+					m_FilesPassword = System.String.Empty;
+				}
+			}
+		}
+		
+		public string StoragePassword 
+		{
+			get
+			{
+				return m_StoragePassword;
+			}
+			set
+			{
+				CheckClosed();
+				CheckNotActive();
+				if (value != null)
+				{
+					m_StoragePassword = (string) value.Clone();
+				}
+				else
+				{
+					m_StoragePassword = System.String.Empty;
+				}
+			}
+		}
+
+
+		public ushort PathSeparator 
+		{
+			get
+			{
+				return m_PathSeparator;
+			}
+			set
+			{
+				CheckClosed();
+				CheckNotActive();
+				m_PathSeparator = value;
+			}
+		}
+
+		public virtual bool ReadOnly 
+		{
+			[param: MarshalAs(UnmanagedType.U1)]
+			set
+			{
+				CheckClosed();
+				CheckNotActive();
+				m_ReadOnly = value;
+			}
+		}
+		
+		public bool UseAccessTime
+		{
+			[return: MarshalAs(UnmanagedType.U1)]
+			get
+			{
+				return m_UseAccessTime;
+			}
+			[param: MarshalAs(UnmanagedType.U1)]
+			set
+			{
+				CheckClosed();
+				CheckNotActive();
+				m_UseAccessTime = value;
+			}
+		}
+		
+		public bool UseTransactions 
+		{
+			[return: MarshalAs(UnmanagedType.U1)]
+			get
+			{
+				return m_UseTransactions;
+			}
+			[param: MarshalAs(UnmanagedType.U1)]
+			set
+			{
+				CheckClosed();
+				CheckNotActive();
+				m_UseTransactions = value;
+			}
+		}
+		
+		/// <summary>
+		/// Each callback setter below throws while a storage is open, so the callback set stays
+		/// fixed for the life of an open storage.
+		/// </summary>
+		public SolFSCreateFileEvent OnFileCreate
+		{
+			get
+			{
+				return FOnCreateFile;
+			}
+	
+			set
+			{
+				// Make sure that the component is not already opened
+				CheckNotActive();
+				FOnCreateFile = value;
+			}
+		}
+		
+		public SolFSOpenFileEvent OnFileOpen
+		{
+			get
+			{
+				return FOnOpenFile;
+			}
+	
+			set
+			{
+				// Make sure that the component is not already opened
+				CheckNotActive();
+				FOnOpenFile = value;
+			}
+		}
+		
+		public SolFSCloseFileEvent OnFileClose
+		{
+			get
+			{
+				return FOnCloseFile;
+			}
+	
+			set
+			{
+				// Make sure that the component is not already opened
+				CheckNotActive();
+				FOnCloseFile = value;
+			}
+		}
+		
+		/// <summary>
+		/// This property has only a getter; the setter is on OnFiileFlush.
+		/// </summary>
+		public SolFSFlushFileEvent OnFileFlush
+		{
+			get
+			{
+				return FOnFlushFile;
+			}
+			
+		}
+		
+		public SolFSDeleteFileEvent OnFileDelete
+		{
+			get
+			{
+				return FOnDeleteFile;
+			}
+	
+			set
+			{
+				// Make sure that the component is not already opened
+				CheckNotActive();
+				FOnDeleteFile = value;
+			}
+		}
+		
+		public SolFSGetFileSizeEvent OnFileGetSize
+		{
+			get
+			{
+				return FOnGetFileSize;
+			}
+	
+			set
+			{
+				// Make sure that the component is not already opened
+				CheckNotActive();
+				FOnGetFileSize = value;
+			}
+		}
+		
+		public SolFSSetFileSizeEvent OnFileSetSize
+		{
+			get
+			{
+				return FOnSetFileSize;
+			}
+	
+			set
+			{
+				// Make sure that the component is not already opened
+				CheckNotActive();
+				FOnSetFileSize = value;
+			}
+		}
+		
+		public SolFSSeekFileEvent OnFileSeek
+		{
+			get
+			{
+				return FOnSeekFile;
+			}
+	
+			set
+			{
+				// Make sure that the component is not already opened
+				CheckNotActive();
+				FOnSeekFile = value;
+			}
+		}
+		
+		public SolFSReadFileEvent OnFileRead
+		{
+			get
+			{
+				return FOnReadFile;
+			}
+	
+			set
+			{
+				// Make sure that the component is not already opened
+				CheckNotActive();
+				FOnReadFile = value;
+			}
+		}
+		
+		public SolFSWriteFileEvent OnFileWrite
+		{
+			get
+			{
+				return FOnWriteFile;
+			}
+	
+			set
+			{
+				// Make sure that the component is not already opened
+				CheckNotActive();
+				FOnWriteFile = value;
+			}
+		}
+		
+		public SolFSFlushFileEvent OnFiileFlush
+		{
+		  set
+		  {
+		    // Make sure that the component is not already opened
+		    CheckNotActive();
+		    FOnFlushFile = value;
+		  }
+		}
+		
+		public SolFSCalculateHashEvent OnHashCalculate
+		{
+			get
+			{
+				return FOnCalculateHash;
+			}
+	
+			set
+			{
+				// Make sure that the component is not already opened
+				CheckNotActive();
+				this.FOnCalculateHash = value;
+			}
+		}
+		
+		public SolFSValidateHashEvent OnHashValidate
+		{
+			get
+			{
+				return FOnValidateHash;
+			}
+	
+			set
+			{
+				// Make sure that the component is not already opened
+				CheckNotActive();
+				FOnValidateHash = value;
+			}
+		}
+			
+		public SolFSCryptDataEvent OnDataEncrypt
+		{
+			get
+			{
+				return FOnEncryptData;
+			}
+	
+			set
+			{
+				// Make sure that the component is not already opened
+				CheckNotActive();
+				FOnEncryptData = value;
+			}
+		}
+		
+		public SolFSCryptDataEvent OnDataDecrypt
+		{
+			get
+			{
+				return FOnDecryptData;
+			}
+	
+			set
+			{
+				// Make sure that the component is not already opened
+				CheckNotActive();
+				FOnDecryptData = value;
+			}
+		}
+		
+		public SolFSCompressDataEvent OnDataCompress
+		{
+			get
+			{
+				return FOnCompressData;
+			}
+	
+			set
+			{
+				// Make sure that the component is not already opened
+				CheckNotActive();
+				FOnCompressData = value;
+			}
+		}
+		
+		public SolFSDecompressDataEvent OnDataDecompress
+		{
+			get
+			{
+				return FOnDecompressData;
+			}
+	
+			set
+			{
+				// Make sure that the component is not already opened
+				CheckNotActive();
+	 			FOnDecompressData = value;
+			}
+		}
+		
+		/// <summary>
+		/// OnProgress alone among the callbacks can be changed while a storage is open.
+		/// </summary>
+		public SolFSProgressEvent OnProgress
+		{
+			get
+			{
+				return FOnProgress;
+			}
+	
+			set
+			{
+				FOnProgress = value;
+			}
+		}
+
+		/// <summary>
+		/// Returns the native storage handle, which is 0 when no storage is open.
+		/// </summary>
+		public int getHandle()
+		{
+			return m_Storage;
+		}
+
+		static SolFSStorage()
+		{
+			Storages = new System.Collections.Hashtable();
+			StorageCurHash = 1;
+		}
+	}
+}
