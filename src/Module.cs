@@ -5,54 +5,17 @@ using System.Security;
 
 internal partial class Module
 {
-    [MethodImpl( MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig ), SuppressUnmanagedCodeSecurity] unsafe public static extern int kp( int p0, sbyte *p1, ulong *p2, ulong *p3 );
-    [MethodImpl( MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig ), SuppressUnmanagedCodeSecurity] public static extern int kq( int p0, sbyte p1 );
-    [MethodImpl( MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig ), SuppressUnmanagedCodeSecurity] unsafe public static extern int ko( int p0, sbyte *p1 );
-    [MethodImpl( MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig ), SuppressUnmanagedCodeSecurity] unsafe public static extern void free( void *p0 );
-    [MethodImpl( MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig ), SuppressUnmanagedCodeSecurity] unsafe public static extern void *malloc( uint p0 );
-    [MethodImpl( MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig ), SuppressUnmanagedCodeSecurity] unsafe public static extern int kr( int p0, sbyte *p1 );
-    [MethodImpl( MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig ), SuppressUnmanagedCodeSecurity] unsafe public static extern int ks( int p0, ushort *p1, sbyte *p2 );
-    [MethodImpl( MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig ), SuppressUnmanagedCodeSecurity] unsafe public static extern int kt( int p0, ushort *p1, uint p2, sbyte p3, ushort *p4, uint p5, sbyte *p6 );
-    [MethodImpl( MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig ), SuppressUnmanagedCodeSecurity] unsafe public static extern int kv( int p0, ushort *p1, sbyte p2, sbyte p3, sbyte p4, sbyte p5, uint p6, ushort *p7, uint p8, uint p9, uint p10, uint p11, int *p12, sbyte p13, sbyte p14 );
-    [MethodImpl( MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig ), SuppressUnmanagedCodeSecurity] unsafe public static extern int ku( int p0, ushort *p1, sbyte p2, sbyte p3, sbyte p4, sbyte p5, uint p6, ushort *p7, uint p8, int *p9, sbyte p10, sbyte p11 );
-    [MethodImpl( MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig ), SuppressUnmanagedCodeSecurity] unsafe public static extern void *@new( uint p0 );
-    [MethodImpl( MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig ), SuppressUnmanagedCodeSecurity] unsafe public static extern int ki( ushort *p0, sbyte p1, uint p2, ushort *p3, int *p4, ushort p5, sbyte p6, sbyte p7 );
-    [MethodImpl( MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig ), SuppressUnmanagedCodeSecurity] unsafe public static extern int kk( ushort *p0, int *p1, ushort p2, sbyte p3, sbyte p4 );
-    [MethodImpl( MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig ), SuppressUnmanagedCodeSecurity] unsafe public static extern int kl( ushort *p0, int *p1, ushort p2, sbyte p3, sbyte p4 );
-    [MethodImpl( MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig ), SuppressUnmanagedCodeSecurity] unsafe public static extern int InterlockedIncrement( int *p0 );
-    [MethodImpl( MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig ), SuppressUnmanagedCodeSecurity] unsafe public static extern void *realloc( void *p0, uint p1 );
-    [MethodImpl( MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig ), SuppressUnmanagedCodeSecurity] unsafe public static extern void *memmove( void *p0, void *p1, uint p2 );
-    [MethodImpl( MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig ), SuppressUnmanagedCodeSecurity] unsafe public static extern uint wcslen( ushort *p0 );
-    [MethodImpl( MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig ), SuppressUnmanagedCodeSecurity] unsafe public static extern int InterlockedDecrement( int *p0 );
-    [MethodImpl( MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig ), SuppressUnmanagedCodeSecurity] unsafe public static extern ushort *wcsncpy( ushort *p0, ushort *p1, uint p2 );
-    [MethodImpl( MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig ), SuppressUnmanagedCodeSecurity] unsafe public static extern int _wcsnicmp( ushort *p0, ushort *p1, uint p2 );
-    [MethodImpl( MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig ), SuppressUnmanagedCodeSecurity] unsafe public static extern int wcsncmp( ushort *p0, ushort *p1, uint p2 );
-    [MethodImpl( MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig ), SuppressUnmanagedCodeSecurity] unsafe public static extern int _wcsicmp( ushort *p0, ushort *p1 );
-    [MethodImpl( MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig ), SuppressUnmanagedCodeSecurity] unsafe public static extern int wcscmp( ushort *p0, ushort *p1 );
-    [MethodImpl( MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig ), SuppressUnmanagedCodeSecurity] unsafe public static extern int RegCloseKey( HKEY__ *p0 );
-    [MethodImpl( MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig ), SuppressUnmanagedCodeSecurity] unsafe public static extern int RegSetValueExA( HKEY__ *p0, sbyte *p1, uint p2, uint p3, byte *p4, uint p5 );
-    [MethodImpl( MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig ), SuppressUnmanagedCodeSecurity] unsafe public static extern int MessageBoxA( HWND__ *p0, sbyte *p1, sbyte *p2, uint p3 );
-    [MethodImpl( MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig ), SuppressUnmanagedCodeSecurity] unsafe public static extern int RegQueryValueExA( HKEY__ *p0, sbyte *p1, uint *p2, uint *p3, byte *p4, uint *p5 );
-    [MethodImpl( MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig ), SuppressUnmanagedCodeSecurity] unsafe public static extern int RegCreateKeyExA( HKEY__ *p0, sbyte *p1, uint p2, sbyte *p3, uint p4, uint p5, _SECURITY_ATTRIBUTES *p6, HKEY__ **p7, uint *p8 );
-    [MethodImpl( MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig ), SuppressUnmanagedCodeSecurity] unsafe public static extern int memcmp( void *p0, void *p1, uint p2 );
-    [MethodImpl( MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig ), SuppressUnmanagedCodeSecurity] unsafe public static extern int compress2( sbyte *p0, uint *p1, sbyte *p2, uint p3, int p4 );
-    [MethodImpl( MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig ), SuppressUnmanagedCodeSecurity] unsafe public static extern int uncompress( sbyte *p0, uint *p1, sbyte *p2, uint p3 );
-    [MethodImpl( MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig ), SuppressUnmanagedCodeSecurity] public static extern uint GetLastError();
-    [MethodImpl( MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig ), SuppressUnmanagedCodeSecurity] unsafe public static extern void *CreateFileA( sbyte *p0, uint p1, uint p2, _SECURITY_ATTRIBUTES *p3, uint p4, uint p5, void *p6 );
-    [MethodImpl( MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig ), SuppressUnmanagedCodeSecurity] unsafe public static extern int WideCharToMultiByte( uint p0, uint p1, ushort *p2, int p3, sbyte *p4, int p5, sbyte *p6, int *p7 );
-    [MethodImpl( MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig ), SuppressUnmanagedCodeSecurity] unsafe public static extern int CloseHandle( void *p0 );
-    [MethodImpl( MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig ), SuppressUnmanagedCodeSecurity] unsafe public static extern int FlushFileBuffers( void *p0 );
-    [MethodImpl( MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig ), SuppressUnmanagedCodeSecurity] unsafe public static extern int DeleteFileA( sbyte *p0 );
-    [MethodImpl( MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig ), SuppressUnmanagedCodeSecurity] unsafe public static extern uint GetFileSize( void *p0, uint *p1 );
-    [MethodImpl( MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig ), SuppressUnmanagedCodeSecurity] unsafe public static extern uint SetFilePointer( void *p0, int p1, int *p2, uint p3 );
-    [MethodImpl( MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig ), SuppressUnmanagedCodeSecurity] unsafe public static extern int SetEndOfFile( void *p0 );
-    [MethodImpl( MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig ), SuppressUnmanagedCodeSecurity] unsafe public static extern int ReadFile( void *p0, void *p1, uint p2, uint *p3, _OVERLAPPED *p4 );
-    [MethodImpl( MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig ), SuppressUnmanagedCodeSecurity] unsafe public static extern int WriteFile( void *p0, void *p1, uint p2, uint *p3, _OVERLAPPED *p4 );
-    [MethodImpl( MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig ), SuppressUnmanagedCodeSecurity] unsafe public static extern void InitializeCriticalSection( _RTL_CRITICAL_SECTION *p0 );
-    [MethodImpl( MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig ), SuppressUnmanagedCodeSecurity] unsafe public static extern void DeleteCriticalSection( _RTL_CRITICAL_SECTION *p0 );
-    [MethodImpl( MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig ), SuppressUnmanagedCodeSecurity] unsafe public static extern void EnterCriticalSection( _RTL_CRITICAL_SECTION *p0 );
-    [MethodImpl( MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig ), SuppressUnmanagedCodeSecurity] unsafe public static extern void LeaveCriticalSection( _RTL_CRITICAL_SECTION *p0 );
-    [MethodImpl( MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig ), SuppressUnmanagedCodeSecurity] unsafe public static extern void GetSystemTime( _SYSTEMTIME *p0 );
+    unsafe public static int kp( int p0, sbyte *p1, ulong *p2, ulong *p3 ) { return StorageGetSizes( p0, p1, p2, p3 ); }
+    public static int kq( int p0, sbyte p1 ) { return StorageSetCaseSensitive( p0, p1 ); }
+    unsafe public static int ko( int p0, sbyte *p1 ) { return StorageIsReadOnly( p0, p1 ); }
+    unsafe public static int kr( int p0, sbyte *p1 ) { return StorageCompact( p0, p1 ); }
+    unsafe public static int ks( int p0, ushort *p1, sbyte *p2 ) { return StorageFileExists( p0, p1, p2 ); }
+    unsafe public static int kt( int p0, ushort *p1, uint p2, sbyte p3, ushort *p4, uint p5, sbyte *p6 ) { return StorageCheckFilePassword( p0, p1, p2, p3, p4, p5, p6 ); }
+    unsafe public static int kv( int p0, ushort *p1, sbyte p2, sbyte p3, sbyte p4, sbyte p5, uint p6, ushort *p7, uint p8, uint p9, uint p10, uint p11, int *p12, sbyte p13, sbyte p14 ) { return StorageCreateFileCompressed( p0, p1, p2, p3, p4, p5, p6, p7, p8, p9, p10, p11, p12, p13, p14 ); }
+    unsafe public static int ku( int p0, ushort *p1, sbyte p2, sbyte p3, sbyte p4, sbyte p5, uint p6, ushort *p7, uint p8, int *p9, sbyte p10, sbyte p11 ) { return StorageCreateFileCompressed( p0, p1, p2, p3, p4, p5, p6, p7, p8, 0u, 0u, 1u, p9, p10, p11 ); }
+    unsafe public static int ki( ushort *p0, sbyte p1, uint p2, ushort *p3, int *p4, ushort p5, sbyte p6, sbyte p7 ) { return StorageCreate( p0, p1, p2, p3, p4, p5, p6, p7 ); }
+    unsafe public static int kk( ushort *p0, int *p1, ushort p2, sbyte p3, sbyte p4 ) { return StorageOpen( p0, p1, p2, p3, p4 ); }
+    unsafe public static int kl( ushort *p0, int *p1, ushort p2, sbyte p3, sbyte p4 ) { return StorageOpenReadOnly( p0, p1, p2, p3, p4 ); }
 
     unsafe public static uint adler32( uint adler, byte *buffer, uint length )
     {
@@ -117,63 +80,6 @@ internal partial class Module
             } while ( length > 0u );
         }
         return sum2 << 16 | sum1;
-    }
-
-    unsafe public static uint crc32( uint crc, byte *buffer, uint length )
-    {
-        if ( buffer == null )
-        {
-            return 0u;
-        }
-        else
-        {
-            return ik( crc, buffer, length );
-        }
-    }
-
-    unsafe public static int deflateInit_( z_stream_s *stream, int level, sbyte *version, int streamSize )
-    {
-        return deflateInit2_( stream, level, 8, 15, 8, 0, version, streamSize );
-    }
-
-    unsafe public static int deflateReset( z_stream_s *stream )
-    {
-        if ( stream != null )
-        {
-            uint stateAddress = ( uint )*( ( int * )stream + 7 );
-            if ( stateAddress != 0u && *( ( int * )stream + 8 ) != 0 && *( ( int * )stream + 9 ) != 0 )
-            {
-                *( ( int * )stream + 5 ) = 0;
-                *( ( int * )stream + 2 ) = 0;
-                *( ( int * )stream + 6 ) = 0;
-                *( ( int * )stream + 11 ) = 2;
-                internal_state *state = ( internal_state * )stateAddress;
-                *( ( int * )state + 5 ) = 0;
-                *( ( int * )state + 4 ) = *( ( int * )state + 2 );
-                int previousWrap = *( ( int * )state + 6 );
-                if ( previousWrap < 0 )
-                {
-                    *( ( int * )state + 6 ) = -previousWrap;
-                }
-                int wrap = *( ( int * )state + 6 );
-                *( ( int * )state + 1 ) = ( wrap != 0 ) ? 42 : 113;
-                uint check;
-                if ( wrap == 2 )
-                {
-                    check = crc32( 0u, null, 0u );
-                }
-                else
-                {
-                    check = adler32( 0u, null, 0u );
-                }
-                *( ( int * )stream + 12 ) = ( int )check;
-                *( ( int * )state + 8 ) = 0;
-                _tr_init( state );
-                io( state );
-                return 0;
-            }
-        }
-        return -2;
     }
 
     unsafe public static uint LongestMatch( internal_state *state, uint curMatch )
@@ -645,11 +551,6 @@ internal partial class Module
             }
         }
         return -2;
-    }
-
-    unsafe public static int inflateInit_( z_stream_s *stream, sbyte *version, int streamSize )
-    {
-        return inflateInit2_( stream, 15, version, streamSize );
     }
 
     unsafe public static void TDataClusterUnUse( DataClusterStruct *cluster, int *result )

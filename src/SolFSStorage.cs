@@ -119,8 +119,8 @@ namespace SolFS
     }
     
 		/// <summary>
-		/// Passes the key to the native library as an ASCII byte buffer with no trailing zero, so
-		/// exactly Key.Length bytes are copied. A null key throws before any memory is allocated.
+		/// Passes the key to the native library as a zero-terminated ASCII byte buffer. A null key
+		/// throws before any memory is allocated.
 		/// Characters outside ASCII are encoded as '?'.
 		/// </summary>
 		public static void SetRegistrationKey(string Key)
@@ -139,7 +139,8 @@ namespace SolFS
 		Encoding.ASCII.GetBytes(Key,0,len,bytes,0);
 		// This memory is unmanaged, so it is released in the finally block even when CheckError
 		// throws.
-		KeyPtr = (sbyte *)Module.malloc((UInt32)len);
+		KeyPtr = (sbyte *)Module.malloc((UInt32)len + 1);
+		KeyPtr[len] = 0;
 		try
 		{
 			IntPtr KeyPtrLocal = new System.IntPtr(KeyPtr);
@@ -457,6 +458,301 @@ namespace SolFS
 		Module.CheckError(Module.StorageClose(m_Storage));
 				m_Storage = 0;
 				m_Active = false;
+			}
+		}
+
+		protected void CheckClosed()
+		{
+			if (m_Closed)
+				throw new ESolFSError("The component is closed", -24);
+		}
+
+		protected void CheckActive()
+		{
+			if (!m_Active)
+				throw new ESolFSError("The storage is not open", -15);
+		}
+
+		protected void CheckNotActive()
+		{
+			if (m_Active)
+				throw new ESolFSError("The storage is open", -14);
+		}
+
+		/// <summary>
+		/// The callback path needs every one of the ten file callbacks.
+		/// </summary>
+		protected void CheckCB()
+		{
+			if (FOnCreateFile == null || FOnOpenFile == null || FOnCloseFile == null || FOnFlushFile == null ||
+				FOnDeleteFile == null || FOnGetFileSize == null || FOnSetFileSize == null || FOnSeekFile == null ||
+				FOnReadFile == null || FOnWriteFile == null)
+				throw new ESolFSError("All ten file callbacks are needed", -24);
+		}
+
+		/// <summary>
+		/// Registers this instance in Storages, so the engine can reach it through its key (UserData).
+		/// </summary>
+		protected uint UserData()
+		{
+			if (thisHashInt == -1)
+			{
+				thisHashInt = StorageCurHash++;
+				Storages[thisHashInt] = this;
+			}
+			return (uint)thisHashInt;
+		}
+
+		protected static unsafe ushort *Bstr(string value)
+		{
+			return value == null ? null : (ushort *)Marshal.StringToBSTR(value).ToPointer();
+		}
+
+		protected static unsafe void FreeBstr(ushort *value)
+		{
+			if (value != null)
+				Marshal.FreeBSTR(new IntPtr(value));
+		}
+
+		public void Create(string fileName, bool overwrite, int pageSize, string logo)
+		{
+			CheckClosed();
+			CheckNotActive();
+			unsafe
+			{
+				ushort *fileNameLocal = Bstr(fileName);
+				ushort *logoLocal = Bstr(logo);
+				try
+				{
+					int storage = 0;
+					Module.CheckError(Module.StorageCreate(fileNameLocal, (sbyte)(overwrite ? 1 : 0), (uint)pageSize, logoLocal, &storage, m_PathSeparator, (sbyte)(m_UseTransactions ? 1 : 0), (sbyte)(m_UseAccessTime ? 1 : 0)));
+					m_Storage = storage;
+				}
+				finally
+				{
+					FreeBstr(fileNameLocal);
+					FreeBstr(logoLocal);
+				}
+			}
+			Opened(fileName);
+		}
+
+		public void CreateCB(string fileName, bool overwrite, int pageSize, string logo)
+		{
+			CheckClosed();
+			CheckNotActive();
+			unsafe
+			{
+				ushort *fileNameLocal = Bstr(fileName);
+				ushort *logoLocal = Bstr(logo);
+				try
+				{
+					int storage = 0;
+					Module.CheckError(Module.StorageCreateCB(fileNameLocal, (sbyte)(overwrite ? 1 : 0), (uint)pageSize, logoLocal, &storage, m_PathSeparator, (sbyte)(m_UseTransactions ? 1 : 0), (sbyte)(m_UseAccessTime ? 1 : 0), UserData()));
+					m_Storage = storage;
+				}
+				finally
+				{
+					FreeBstr(fileNameLocal);
+					FreeBstr(logoLocal);
+				}
+			}
+			Opened(fileName);
+		}
+
+		public void Open(string fileName)
+		{
+			Open(fileName, false);
+		}
+
+		public void OpenReadOnly(string fileName)
+		{
+			Open(fileName, true);
+		}
+
+		protected void Open(string fileName, bool readOnly)
+		{
+			CheckClosed();
+			CheckNotActive();
+			unsafe
+			{
+				ushort *fileNameLocal = Bstr(fileName);
+				try
+				{
+					int storage = 0;
+					sbyte useTransactions = (sbyte)(m_UseTransactions ? 1 : 0), useAccessTime = (sbyte)(m_UseAccessTime ? 1 : 0);
+					if (readOnly)
+						Module.CheckError(Module.StorageOpenReadOnly(fileNameLocal, &storage, m_PathSeparator, useTransactions, useAccessTime));
+					else
+						Module.CheckError(Module.StorageOpen(fileNameLocal, &storage, m_PathSeparator, useTransactions, useAccessTime));
+					m_Storage = storage;
+				}
+				finally
+				{
+					FreeBstr(fileNameLocal);
+				}
+			}
+			Opened(fileName);
+		}
+
+		public void OpenCB(string fileName)
+		{
+			CheckClosed();
+			CheckNotActive();
+			unsafe
+			{
+				ushort *fileNameLocal = Bstr(fileName);
+				try
+				{
+					int storage = 0;
+					Module.CheckError(Module.StorageOpenCB(fileNameLocal, &storage, m_PathSeparator, (sbyte)(m_UseTransactions ? 1 : 0), (sbyte)(m_UseAccessTime ? 1 : 0), (sbyte)(m_ReadOnly ? 1 : 0), UserData()));
+					m_Storage = storage;
+				}
+				finally
+				{
+					FreeBstr(fileNameLocal);
+				}
+			}
+			Opened(fileName);
+		}
+
+		/// <summary>
+		/// Opens or creates the storage named by FileName with the settings made through the
+		/// properties.
+		/// </summary>
+		public void Open(StorageOpenMode mode)
+		{
+			CheckClosed();
+			CheckNotActive();
+			bool exists;
+			if (IsCB())
+			{
+				CheckCB();
+				exists = mode == StorageOpenMode.somOpenExisting;
+				if (mode == StorageOpenMode.somOpenAlways)
+				{
+					try
+					{
+						OpenCB(m_FileName);
+						return;
+					}
+					catch (ESolFSError)
+					{
+					}
+				}
+			}
+			else
+				exists = (mode == StorageOpenMode.somOpenAlways && System.IO.File.Exists(m_FileName)) || mode == StorageOpenMode.somOpenExisting;
+			if (!exists)
+			{
+				bool overwrite = mode != StorageOpenMode.somCreateNew;
+				if (IsCB())
+					CreateCB(m_FileName, overwrite, (int)m_PageSize, m_Logo);
+				else
+					Create(m_FileName, overwrite, (int)m_PageSize, m_Logo);
+			}
+			else if (IsCB())
+				OpenCB(m_FileName);
+			else
+				Open(m_FileName, m_ReadOnly);
+		}
+
+		/// <summary>
+		/// After an open or create: applies CaseSensitive and AutoCompact, tells the engine about
+		/// custom handlers and reads the storage's settings back.
+		/// </summary>
+		protected void Opened(string fileName)
+		{
+			m_Active = true;
+			m_FileName = fileName;
+			try
+			{
+				unsafe
+				{
+					Module.CheckError(Module.StorageSetCaseSensitive(m_Storage, (sbyte)(m_CaseSensitive ? 1 : 0)));
+					Module.CheckError(Module.StorageSetAutoCompact(m_Storage, m_AutoCompact));
+					if (IsEncryptionCB() || IsCompressionCB())
+						Module.CheckError(Module.StorageSetCustomHandlers(m_Storage, UserData(), (uint)((IsEncryptionCB() ? 1 : 0) | (IsCompressionCB() ? 2 : 0))));
+					sbyte flag = 0;
+					Module.CheckError(Module.StorageIsReadOnly(m_Storage, &flag));
+					m_ReadOnly = flag != 0;
+					ulong total, free;
+					Module.CheckError(Module.StorageGetSizes(m_Storage, &flag, &total, &free));
+					m_FixedSize = flag != 0;
+					uint pageSize = 0;
+					ushort *logo = null;
+					Module.CheckError(Module.StorageGetInfo(m_Storage, &pageSize, &logo));
+					m_PageSize = pageSize;
+					m_Logo = new string((char *)logo);
+				}
+			}
+			catch
+			{
+				Close();
+				throw;
+			}
+		}
+
+		public static bool IsSolFSStorage(string fileName)
+		{
+			unsafe
+			{
+				ushort *fileNameLocal = Bstr(fileName);
+				try
+				{
+					int result = Module.StorageIsValidStorage(fileNameLocal);
+					if (result == -40)
+						return false;
+					Module.CheckError(result);
+					return true;
+				}
+				finally
+				{
+					FreeBstr(fileNameLocal);
+				}
+			}
+		}
+
+		/// <summary>
+		/// Checks and repairs the closed storage file; progress reaches OnProgress.
+		/// </summary>
+		public void CheckAndRepair(string fileName, int flags, int pageSize, string password)
+		{
+			CheckClosed();
+			CheckNotActive();
+			unsafe
+			{
+				ushort *fileNameLocal = Bstr(fileName);
+				ushort *passwordLocal = Bstr(password);
+				try
+				{
+					Module.CheckError(Module.StorageCheckAndRepair(fileNameLocal, (uint)pageSize, passwordLocal, password == null ? 0u : (uint)password.Length, (uint)flags, FOnProgress == null ? 0u : UserData()));
+				}
+				finally
+				{
+					FreeBstr(fileNameLocal);
+					FreeBstr(passwordLocal);
+				}
+			}
+		}
+
+		/// <summary>
+		/// Closes the storage, marks the component closed and takes it out of Storages.
+		/// </summary>
+		protected override void Dispose(bool disposing)
+		{
+			try
+			{
+				if (!m_Closed)
+					Close();
+			}
+			finally
+			{
+				m_Closed = true;
+				if (thisHashInt != -1)
+					Storages.Remove(thisHashInt);
+				thisHashInt = -1;
+				base.Dispose(disposing);
 			}
 		}
 

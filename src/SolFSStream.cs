@@ -74,13 +74,98 @@ namespace SolFS
         /// <summary>
         /// Position is kept on this side and is not read back from the file.
         /// </summary>
-        public override long Position { get { CheckClosed();  return m_Position; } }
+        public override long Position { get { CheckClosed();  return m_Position; } set { Seek(value, SeekOrigin.Begin); } }
 
         public void __dtor()
         {
-            // Suppresses finalization before running Finalize, so cleanup runs once.
+            // Suppresses finalization, then closes the stream if it is still open, so cleanup runs once.
             GC.SuppressFinalize(this);
-            Finalize();
+            if (!m_Closed)
+                Close();
+        }
+
+        private void InternalCreate(SolFSStorage storage, string fileName, bool openExisting, bool createNew, bool readEnabled, bool writeEnabled, bool shareDenyRead, bool shareDenyWrite, string password, uint encryption, int reserved, SolFSCompression compression, uint compressionLevel, ushort pagesPerCluster)
+        {
+            m_Closed = true;
+            m_Position = 0L;
+            m_CanRead = readEnabled;
+            m_CanWrite = writeEnabled;
+            unsafe
+            {
+                ushort *fileNamePtr = fileName == null ? null : (ushort *)Marshal.StringToBSTR(fileName).ToPointer();
+                ushort *passwordPtr = password == null ? null : (ushort *)Marshal.StringToBSTR(password).ToPointer();
+                try
+                {
+                    int stream = 0;
+                    Module.iw(Module.StorageCreateFileCompressed(storage.getHandle(), fileNamePtr, (sbyte)(openExisting ? 1 : 0), (sbyte)(createNew ? 1 : 0), (sbyte)(readEnabled ? 1 : 0), (sbyte)(writeEnabled ? 1 : 0), encryption, passwordPtr, password == null ? 0u : (uint)password.Length, (uint)compression, compressionLevel, pagesPerCluster, &stream, (sbyte)(shareDenyRead ? 1 : 0), (sbyte)(shareDenyWrite ? 1 : 0)));
+                    m_Stream = stream;
+                    m_Closed = false;
+                }
+                finally
+                {
+                    if (fileNamePtr != null)
+                        Marshal.FreeBSTR(new IntPtr(fileNamePtr));
+                    if (passwordPtr != null)
+                        Marshal.FreeBSTR(new IntPtr(passwordPtr));
+                }
+            }
+        }
+
+        private void CheckClosed()
+        {
+            if (m_Closed)
+                throw new ESolFSError("The stream is closed", -24);
+        }
+
+        public override int Read(byte[] buffer, int offset, int count)
+        {
+            CheckClosed();
+            uint read = 0;
+            unsafe
+            {
+                fixed (byte *p = buffer)
+                    Module.iw(Module.StorageReadFile(m_Stream, p + offset, count, &read));
+            }
+            m_Position += read;
+            return (int)read;
+        }
+
+        public override void Write(byte[] buffer, int offset, int count)
+        {
+            CheckClosed();
+            uint written = 0;
+            unsafe
+            {
+                fixed (byte *p = buffer)
+                    Module.iw(Module.StorageWriteFile(m_Stream, p + offset, count, &written));
+            }
+            m_Position += written;
+        }
+
+        public override long Seek(long offset, SeekOrigin origin)
+        {
+            CheckClosed();
+            ulong position = 0;
+            unsafe
+            {
+                Module.iw(Module.StorageSeekFileLong(m_Stream, offset, (ushort)origin, &position));
+            }
+            m_Position = (long)position;
+            return m_Position;
+        }
+
+        /// <summary>
+        /// Seeks to the end to learn the size, then back to the kept position.
+        /// </summary>
+        public override long Length
+        {
+            get
+            {
+                long position = m_Position;
+                long length = Seek(0, SeekOrigin.End);
+                Seek(position, SeekOrigin.Begin);
+                return length;
+            }
         }
     }
 }

@@ -1,0 +1,77 @@
+using System;
+using System.Runtime.InteropServices;
+
+internal partial class Module
+{
+    public static void CheckError( int code )
+    {
+        if ( code != 0 )
+        {
+            throw new SolFS.ESolFSError( "SolFS storage error " + code, code );
+        }
+    }
+
+    public static void iw( int code )
+    {
+        CheckError( code );
+    }
+
+    public static SolFS.SolFSStorage ix( uint key )
+    {
+        return ( SolFS.SolFSStorage )SolFS.SolFSStorage.Storages[( int )key];
+    }
+
+    public static double SwapDouble( double value )
+    {
+        return BitConverter.Int64BitsToDouble( System.Buffers.Binary.BinaryPrimitives.ReverseEndianness( BitConverter.DoubleToInt64Bits( value ) ) );
+    }
+
+    unsafe public static ushort *StoreWideStrNNew( ushort *text, uint length )
+    {
+        ushort *copy = ( ushort * )malloc( ( length + 1 ) * 2 );
+        if ( copy != null )
+        {
+            memmove( copy, text, length * 2 );
+            copy[length] = 0;
+        }
+        return copy;
+    }
+
+    unsafe public static ushort *GetFileLogName( ushort *fileName )
+    {
+        if ( fileName == null )
+        {
+            return null;
+        }
+        uint length = wcslen( fileName );
+        ushort *logName = ( ushort * )malloc( ( length + 5 ) * 2 );
+        if ( logName != null )
+        {
+            memmove( logName, fileName, length * 2 );
+            logName[length] = '.';
+            logName[length + 1] = 'l';
+            logName[length + 2] = 'o';
+            logName[length + 3] = 'g';
+            logName[length + 4] = 0;
+        }
+        return logName;
+    }
+
+    unsafe public static int TListSetCount( ListStruct *list, int count )
+    {
+        int result = 0;
+        if ( count > list->Capacity )
+        {
+            result = TListSetCapacity( list, count );
+        }
+        if ( result == 0 )
+        {
+            if ( count > list->Count )
+            {
+                new Span<int>( ( int * )list->Items + list->Count, count - list->Count ).Clear();
+            }
+            list->Count = count;
+        }
+        return result;
+    }
+}
