@@ -175,7 +175,7 @@ namespace SolFS
 		
 		/// <summary>
 		/// Runs on the closed file named by FileName, using the current PageSize and
-		/// StoragePassword. The Flags argument is not passed on; 0 is sent instead.
+		/// StoragePassword.
 		/// </summary>
 		public void CheckAndRepair(int Flags)
 
@@ -185,7 +185,7 @@ namespace SolFS
 																// Make sure that the storage is not currently open
 				CheckNotActive();
 																// Call the import library
-				CheckAndRepair(m_FileName, 0, (int)m_PageSize, m_StoragePassword);
+				CheckAndRepair(m_FileName, Flags, (int)m_PageSize, m_StoragePassword);
 		}
 		
 		/// <summary>
@@ -1105,6 +1105,434 @@ namespace SolFS
 					Marshal.FreeBSTR (fileNameLocalLocal);
 				}
 			}
+		}
+
+		[return: MarshalAs(UnmanagedType.U1)]
+		public bool FileExists(string fileName)
+		{
+			CheckClosed();
+			CheckActive();
+			unsafe
+			{
+				ushort *fileNameLocal = Bstr(fileName);
+				try
+				{
+					sbyte exists = 0;
+					Module.CheckError(Module.StorageFileExists(m_Storage, fileNameLocal, &exists));
+					return exists != 0;
+				}
+				finally
+				{
+					FreeBstr(fileNameLocal);
+				}
+			}
+		}
+
+		/// <summary>
+		/// Renames a file or directory, or moves it to another directory.
+		/// </summary>
+		public void MoveFile(string oldFileName, string newFileName)
+		{
+			CheckClosed();
+			CheckActive();
+			unsafe
+			{
+				ushort *oldFileNameLocal = Bstr(oldFileName);
+				ushort *newFileNameLocal = Bstr(newFileName);
+				try
+				{
+					Module.CheckError(Module.StorageMoveFile(m_Storage, oldFileNameLocal, newFileNameLocal));
+				}
+				finally
+				{
+					FreeBstr(oldFileNameLocal);
+					FreeBstr(newFileNameLocal);
+				}
+			}
+		}
+
+		public int GetFileAttributes(string fileName)
+		{
+			CheckClosed();
+			CheckActive();
+			unsafe
+			{
+				ushort *fileNameLocal = Bstr(fileName);
+				try
+				{
+					uint attributes = 0;
+					Module.CheckError(Module.StorageGetFileAttributes(m_Storage, fileNameLocal, &attributes));
+					return (int)attributes;
+				}
+				finally
+				{
+					FreeBstr(fileNameLocal);
+				}
+			}
+		}
+
+		/// <summary>
+		/// Returns the bytes of the tag; TagID is narrowed to 16 bits as in SetFileTag.
+		/// </summary>
+		public byte[] GetFileTag(string fileName, int TagID)
+		{
+			CheckClosed();
+			CheckActive();
+			unsafe
+			{
+				ushort *fileNameLocal = Bstr(fileName);
+				try
+				{
+					uint size = 0;
+					Module.CheckError(Module.StorageGetFileTag(m_Storage, fileNameLocal, (ushort)TagID, null, &size));
+					byte[] tagData = new byte[size];
+					fixed (byte *tagDataLocal = tagData)
+						Module.CheckError(Module.StorageGetFileTag(m_Storage, fileNameLocal, (ushort)TagID, tagDataLocal, &size));
+					return tagData;
+				}
+				finally
+				{
+					FreeBstr(fileNameLocal);
+				}
+			}
+		}
+
+		/// <summary>
+		/// The stored times are UTC; they come back as local times.
+		/// </summary>
+		public System.DateTime GetFileCreationTime(string fileName)
+		{
+			return GetFileTime(fileName, 1);
+		}
+
+		public System.DateTime GetFileModificationTime(string fileName)
+		{
+			return GetFileTime(fileName, 2);
+		}
+
+		public System.DateTime GetFileLastAccessTime(string fileName)
+		{
+			return GetFileTime(fileName, 4);
+		}
+
+		protected System.DateTime GetFileTime(string fileName, int which)
+		{
+			CheckClosed();
+			CheckActive();
+			unsafe
+			{
+				ushort *fileNameLocal = Bstr(fileName);
+				try
+				{
+					double time = 0;
+					if (which == 1)
+						Module.CheckError(Module.StorageGetFileCreationTime(m_Storage, fileNameLocal, &time));
+					else if (which == 2)
+						Module.CheckError(Module.StorageGetFileModificationTime(m_Storage, fileNameLocal, &time));
+					else
+						Module.CheckError(Module.StorageGetFileLastAccessTime(m_Storage, fileNameLocal, &time));
+					return System.DateTime.SpecifyKind(System.DateTime.FromOADate(time), System.DateTimeKind.Utc).ToLocalTime();
+				}
+				finally
+				{
+					FreeBstr(fileNameLocal);
+				}
+			}
+		}
+
+		public void CreateLink(string linkName, string destinationName)
+		{
+			CheckClosed();
+			CheckActive();
+			unsafe
+			{
+				ushort *linkNameLocal = Bstr(linkName);
+				ushort *destinationNameLocal = Bstr(destinationName);
+				try
+				{
+					Module.CheckError(Module.StorageLink(m_Storage, linkNameLocal, destinationNameLocal));
+				}
+				finally
+				{
+					FreeBstr(linkNameLocal);
+					FreeBstr(destinationNameLocal);
+				}
+			}
+		}
+
+		public string GetLinkDestination(string linkName)
+		{
+			CheckClosed();
+			CheckActive();
+			unsafe
+			{
+				ushort *linkNameLocal = Bstr(linkName);
+				ushort *destination = null;
+				try
+				{
+					Module.CheckError(Module.StorageGetLinkDestination(m_Storage, linkNameLocal, &destination));
+					return new string((char *)destination);
+				}
+				finally
+				{
+					FreeBstr(linkNameLocal);
+					Module.free(destination);
+				}
+			}
+		}
+
+		/// <summary>
+		/// Starts a search: the mask is a path whose last name may hold wildcards, and only entries
+		/// that share an attribute bit with attributes are found. False when nothing is found.
+		/// </summary>
+		[return: MarshalAs(UnmanagedType.U1)]
+		public bool StorageSearchFile(ref StorageSearch search, string mask, int attributes)
+		{
+			CheckClosed();
+			CheckActive();
+			StorageSearch.Init(ref search);
+			unsafe
+			{
+				ushort *maskLocal = Bstr(mask);
+				try
+				{
+					StorageSearchStruct native;
+					StorageSearch.StorageSearch2TStorageSearch(search, &native);
+					return SearchResult(ref search, &native, Module.StorageFindFirst(m_Storage, &native, maskLocal, (uint)attributes));
+				}
+				finally
+				{
+					FreeBstr(maskLocal);
+				}
+			}
+		}
+
+		/// <summary>
+		/// Finds the next entry; false (and the search closed) at the end.
+		/// </summary>
+		[return: MarshalAs(UnmanagedType.U1)]
+		public bool StorageNextFile(ref StorageSearch search)
+		{
+			CheckClosed();
+			CheckActive();
+			unsafe
+			{
+				StorageSearchStruct native;
+				StorageSearch.StorageSearch2TStorageSearch(search, &native);
+				return SearchResult(ref search, &native, Module.StorageFindNext(m_Storage, &native));
+			}
+		}
+
+		public void StorageSearchClose(ref StorageSearch search)
+		{
+			CheckClosed();
+			CheckActive();
+			unsafe
+			{
+				StorageSearchStruct native;
+				StorageSearch.StorageSearch2TStorageSearch(search, &native);
+				Module.CheckError(Module.StorageFindClose(m_Storage, &native));
+			}
+			StorageSearch.Init(ref search);
+		}
+
+		protected unsafe bool SearchResult(ref StorageSearch search, StorageSearchStruct *native, int result)
+		{
+			if (result == -12)
+			{
+				StorageSearch.Init(ref search);
+				return false;
+			}
+			Module.CheckError(result);
+			StorageSearch.TStorageSearch2StorageSearch(native, ref search);
+			return true;
+		}
+
+		/// <summary>
+		/// Opens the storage's root data as a stream.
+		/// </summary>
+		public SolFSStream OpenRootData()
+		{
+			CheckClosed();
+			CheckActive();
+			int stream = 0;
+			unsafe
+			{
+				Module.CheckError(Module.StorageOpenRootData(m_Storage, &stream));
+			}
+			return new SolFSStream(stream);
+		}
+
+		/// <summary>
+		/// Re-encrypts a closed file with a new method and password, after checking the old one.
+		/// </summary>
+		public void SetFileEncryption(string fileName, SolFSEncryption encryption, string oldPassword, string newPassword)
+		{
+			CheckClosed();
+			CheckActive();
+			unsafe
+			{
+				ushort *fileNameLocal = Bstr(fileName);
+				ushort *oldPasswordLocal = Bstr(oldPassword);
+				ushort *newPasswordLocal = Bstr(newPassword);
+				try
+				{
+					Module.CheckError(Module.StorageSetFileEncryption(m_Storage, fileNameLocal, (uint)encryption, oldPasswordLocal, oldPassword == null ? 0u : (uint)oldPassword.Length, newPasswordLocal, newPassword == null ? 0u : (uint)newPassword.Length));
+				}
+				finally
+				{
+					FreeBstr(fileNameLocal);
+					FreeBstr(oldPasswordLocal);
+					FreeBstr(newPasswordLocal);
+				}
+			}
+		}
+
+		public SolFSEncryption GetFileEncryption(string fileName)
+		{
+			CheckClosed();
+			CheckActive();
+			unsafe
+			{
+				ushort *fileNameLocal = Bstr(fileName);
+				try
+				{
+					uint encryption = 0;
+					Module.CheckError(Module.StorageGetFileEncryption(m_Storage, fileNameLocal, &encryption));
+					return (SolFSEncryption)encryption;
+				}
+				finally
+				{
+					FreeBstr(fileNameLocal);
+				}
+			}
+		}
+
+		[return: MarshalAs(UnmanagedType.U1)]
+		public bool CheckFilePassword(string fileName, string password)
+		{
+			CheckClosed();
+			CheckActive();
+			unsafe
+			{
+				ushort *fileNameLocal = Bstr(fileName);
+				ushort *passwordLocal = Bstr(password);
+				try
+				{
+					sbyte valid = 0;
+					Module.CheckError(Module.StorageCheckFilePassword(m_Storage, fileNameLocal, 0, 0, passwordLocal, password == null ? 0u : (uint)password.Length, &valid));
+					return valid != 0;
+				}
+				finally
+				{
+					FreeBstr(fileNameLocal);
+					FreeBstr(passwordLocal);
+				}
+			}
+		}
+
+		/// <summary>
+		/// Recompresses a closed file in place; password opens it when it is encrypted.
+		/// </summary>
+		public void SetFileCompression(string fileName, SolFSCompression compression, int level, int pagesPerCluster, string password)
+		{
+			CheckClosed();
+			CheckActive();
+			unsafe
+			{
+				ushort *fileNameLocal = Bstr(fileName);
+				ushort *passwordLocal = Bstr(password);
+				try
+				{
+					Module.CheckError(Module.StorageSetFileCompression(m_Storage, fileNameLocal, (uint)compression, (uint)level, (uint)pagesPerCluster, passwordLocal, password == null ? 0u : (uint)password.Length));
+				}
+				finally
+				{
+					FreeBstr(fileNameLocal);
+					FreeBstr(passwordLocal);
+				}
+			}
+		}
+
+		public SolFSCompression GetFileCompression(string fileName, ref int level, ref int pagesPerCluster)
+		{
+			CheckClosed();
+			CheckActive();
+			unsafe
+			{
+				ushort *fileNameLocal = Bstr(fileName);
+				try
+				{
+					uint compression = 0, levelLocal = 0, pagesPerClusterLocal = 0;
+					Module.CheckError(Module.StorageGetFileCompression(m_Storage, fileNameLocal, &compression, &levelLocal, &pagesPerClusterLocal));
+					level = (int)levelLocal;
+					pagesPerCluster = (int)pagesPerClusterLocal;
+					return (SolFSCompression)compression;
+				}
+				finally
+				{
+					FreeBstr(fileNameLocal);
+				}
+			}
+		}
+
+		/// <summary>
+		/// Moves pages from the end of the storage into free ones and shrinks the file; true when
+		/// it shrank.
+		/// </summary>
+		[return: MarshalAs(UnmanagedType.U1)]
+		public bool Compact()
+		{
+			CheckClosed();
+			CheckActive();
+			sbyte compacted = 0;
+			unsafe
+			{
+				Module.CheckError(Module.StorageCompact(m_Storage, &compacted));
+			}
+			return compacted != 0;
+		}
+
+		public long TotalSize
+		{
+			get
+			{
+				return (long)GetSizes(false);
+			}
+		}
+
+		public long FreeSpace
+		{
+			get
+			{
+				return (long)GetSizes(true);
+			}
+		}
+
+		protected ulong GetSizes(bool free)
+		{
+			CheckClosed();
+			CheckActive();
+			sbyte fixedSize = 0;
+			ulong totalSize = 0, freeSize = 0;
+			unsafe
+			{
+				Module.CheckError(Module.StorageGetSizes(m_Storage, &fixedSize, &totalSize, &freeSize));
+			}
+			return free ? freeSize : totalSize;
+		}
+
+		/// <summary>
+		/// The engine's version (major in the high word).
+		/// </summary>
+		public static uint GetVersion()
+		{
+			uint version = 0;
+			unsafe
+			{
+				Module.CheckError(Module.StorageGetVersion(&version));
+			}
+			return version;
 		}
 
 		/// <summary>

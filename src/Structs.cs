@@ -133,6 +133,10 @@ internal struct StorageFileHandlerStruct
     [FieldOffset( 36 )] public uint PagesPerCluster;
     [FieldOffset( 40 )] public int Clusters;
     [FieldOffset( 44 )] public int RootData;
+    // The last data page reached and its place in the chain, so sequential access does not
+    // walk the chain from its start each time.
+    [FieldOffset( 48 )] public uint CursorSequence;
+    [FieldOffset( 52 )] public uint CursorPage;
 }
 
 [StructLayout( LayoutKind.Explicit, Size = 28 )]
@@ -155,6 +159,25 @@ internal struct DirectoryEntryStruct
     [FieldOffset( 12 )] public uint NameLength;
     [FieldOffset( 16 )] public uint NamePage;
     [FieldOffset( 20 )] public ushort Name;
+}
+
+// Page 0 of the storage file.
+[StructLayout( LayoutKind.Explicit, Size = 236 )]
+internal struct StorageHeaderStruct
+{
+    [FieldOffset( 0 )] public ushort Type;
+    [FieldOffset( 4 )] public uint PageIndex;
+    [FieldOffset( 8 )] public uint Version;
+    [FieldOffset( 12 )] public ushort LogoLength;
+    [FieldOffset( 14 )] public ushort Logo;
+    [FieldOffset( 144 )] public uint PageSize;
+    [FieldOffset( 148 )] public uint PageCount;
+    [FieldOffset( 152 )] public uint FirstFree;
+    [FieldOffset( 156 )] public uint FreeCount;
+    [FieldOffset( 160 )] public ushort Flags;
+    [FieldOffset( 164 )] public uint NextObjectId;
+    [FieldOffset( 168 )] public uint RootDataSize;
+    [FieldOffset( 172 )] public DirectoryEntryStruct Root;
 }
 
 [StructLayout( LayoutKind.Explicit, Size = 32 )]
