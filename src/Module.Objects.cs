@@ -518,13 +518,14 @@ internal partial class Module
         {
             ObjectHolderStruct *holder = ( ObjectHolderStruct * )storageObject->Holder;
             bool directory = ( holder->Entry.Attributes & 2u ) != 0u;
+            int scanned = directory ? TStorageScanDirectory( storage, storageObject, &position, null, 0u, 0, &entry, &page, &slot ) : -42;
             if ( storageObject->Parent == 0 )
             {
                 result = -24;
             }
-            else if ( directory && ( result = TStorageScanDirectory( storage, storageObject, &position, null, 0u, 0, &entry, &page, &slot ) ) != -42 )
+            else if ( scanned != -42 )
             {
-                result = result == 0 ? -45 : result;
+                result = scanned == 0 ? -45 : scanned;
             }
             else if ( storageObject->RefCount > 1 || storageObject->OpenHandlers != 0 )
             {
@@ -782,11 +783,11 @@ internal partial class Module
         PageHolderStruct *holder = null;
         ushort *name = null;
         uint length = 0u;
-        int result = destinationName == null ? -24 : TStorageBegin( storage, linkName, 1, &directory, &name, &length, &transaction );
         if ( destinationName == null )
         {
-            return result;
+            return -24;
         }
+        int result = TStorageBegin( storage, linkName, 1, &directory, &name, &length, &transaction );
         if ( result == 0 )
         {
             result = TStorageCreateObject( storage, transaction, directory, name, length, 33u, &created );

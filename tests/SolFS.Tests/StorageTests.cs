@@ -19,6 +19,15 @@ public class StorageTests : TempFolder
             Assert.False(storage.FixedSize);
         }
         Assert.True(SolFSStorage.IsSolFSStorage(file));
+        Assert.Equal(0x02000000u, SolFSStorage.GetVersion());
+    }
+
+    [Fact]
+    public void RegistrationKeyMustBeHexPairs()
+    {
+        SolFSStorage.SetRegistrationKey("0a1B2c3D");
+        Assert.Equal(-24, ErrorOf(() => SolFSStorage.SetRegistrationKey("0a1")));
+        Assert.Equal(-24, ErrorOf(() => SolFSStorage.SetRegistrationKey("key!")));
     }
 
     [Fact]

@@ -75,8 +75,38 @@ public class StreamTests : TempFolder
         Assert.Equal(-43, ErrorOf(() => CreateNew(storage, @"\none\f")));
         Assert.Equal(-57, ErrorOf(() => OpenExisting(storage, @"\dir")));
         var closed = new SolFSStream(storage, @"\f");
-        closed.Close();
+        closed.__dtor();
+        closed.__dtor();
         Assert.Equal(-24, ErrorOf(() => closed.Close()));
+        new SolFSStream(storage, @"\f").Close();
+    }
+
+    [Fact]
+    public void WritesSetTheModificationTimeAndReadsTheAccessTimeWhenAsked()
+    {
+        string file = PathOf("f.st");
+        var past = new System.DateTime(2001, 1, 1, 0, 0, 0, System.DateTimeKind.Local);
+        using (var storage = new SolFSStorage(file, true, 512, false, true, '\\', ""))
+        {
+            using (var stream = new SolFSStream(storage, @"\f"))
+                stream.Write(Pattern, 0, 10);
+            storage.SetFileModificationTime(@"\f", past);
+            storage.SetFileLastAccessTime(@"\f", past);
+            using (var stream = new SolFSStream(storage, @"\f"))
+                stream.Read(new byte[10], 0, 10);
+            Assert.Equal(past, storage.GetFileModificationTime(@"\f"));
+            Assert.True(storage.GetFileLastAccessTime(@"\f") > past.AddYears(20));
+            using (var stream = new SolFSStream(storage, @"\f"))
+                stream.Write(Pattern, 0, 10);
+            Assert.True(storage.GetFileModificationTime(@"\f") > past.AddYears(20));
+        }
+        using (var storage = new SolFSStorage(file, false, false, '\\'))
+        {
+            storage.SetFileLastAccessTime(@"\f", past);
+            using (var stream = new SolFSStream(storage, @"\f"))
+                stream.Read(new byte[10], 0, 10);
+            Assert.Equal(past, storage.GetFileLastAccessTime(@"\f"));
+        }
     }
 
     [Fact]
