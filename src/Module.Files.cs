@@ -540,7 +540,7 @@ internal partial class Module
         return result;
     }
 
-    // Saves clusters whose earlier save failed, then flushes the storage file.
+    // Saves clusters whose earlier save failed, flushes the storage file and empties the cache.
     unsafe public static int TStorageFileHandlerFlush( StorageFileHandlerStruct *handler )
     {
         StorageStruct *storage = ( StorageStruct * )handler->Storage;
@@ -572,6 +572,10 @@ internal partial class Module
         if ( result == 0 )
         {
             result = TStorageFileFlush( storage, storage->File );
+        }
+        if ( result == 0 )
+        {
+            result = TStorageEmptyCache( storage );
         }
         StoreLeaveCriticalSection( storage->Lock );
         return result;

@@ -7,7 +7,7 @@ internal partial class Module
     {
         if ( code != 0 )
         {
-            throw new SolFS.ESolFSError( "SolFS storage error " + code, code );
+            throw new SolFS.ESolFSError( "Storage error " + code, code );
         }
     }
 
@@ -39,11 +39,7 @@ internal partial class Module
 
     unsafe public static ushort *GetFileLogName( ushort *fileName )
     {
-        if ( fileName == null )
-        {
-            return null;
-        }
-        uint length = wcslen( fileName );
+        uint length = fileName == null ? 0u : wcslen( fileName );
         ushort *logName = ( ushort * )malloc( ( length + 5 ) * 2 );
         if ( logName != null )
         {
