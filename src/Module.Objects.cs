@@ -173,6 +173,18 @@ internal partial class Module
         return result;
     }
 
+    // Begins an export on the object page of the object a path names (for writing when a
+    // transaction is asked for).
+    unsafe static int TStorageBeginPage( StorageStruct *storage, ushort *fileName, StorageObjectStruct **storageObject, PageHolderStruct **holder, TransactionStruct **transaction )
+    {
+        int result = TStorageBegin( storage, fileName, 0, storageObject, null, null, transaction );
+        if ( result == 0 )
+        {
+            result = TStorageObjectPage( *storageObject, transaction != null ? *transaction : null, holder );
+        }
+        return result;
+    }
+
     unsafe static int TStorageEntryName( StorageStruct *storage, DirectoryEntryStruct *entry, ushort *buffer )
     {
         uint length = entry->NameLength;
@@ -643,11 +655,7 @@ internal partial class Module
     {
         StorageObjectStruct *storageObject;
         PageHolderStruct *holder = null;
-        int result = TStorageBegin( storage, fileName, 0, &storageObject, null, null, null );
-        if ( result == 0 )
-        {
-            result = TStorageObjectPage( storageObject, null, &holder );
-        }
+        int result = TStorageBeginPage( storage, fileName, &storageObject, &holder, null );
         if ( result == 0 )
         {
             double *times = ( double * )( TStorageInfoTag( holder ) + 16 );
@@ -674,11 +682,7 @@ internal partial class Module
         StorageObjectStruct *storageObject;
         TransactionStruct *transaction = null;
         PageHolderStruct *holder = null;
-        int result = TStorageBegin( storage, fileName, 0, &storageObject, null, null, &transaction );
-        if ( result == 0 )
-        {
-            result = TStorageObjectPage( storageObject, transaction, &holder );
-        }
+        int result = TStorageBeginPage( storage, fileName, &storageObject, &holder, &transaction );
         if ( result == 0 )
         {
             double *times = ( double * )( TStorageInfoTag( holder ) + 16 );
@@ -704,11 +708,7 @@ internal partial class Module
     {
         StorageObjectStruct *storageObject;
         PageHolderStruct *holder = null;
-        int result = TStorageBegin( storage, fileName, 0, &storageObject, null, null, null );
-        if ( result == 0 )
-        {
-            result = TStorageObjectPage( storageObject, null, &holder );
-        }
+        int result = TStorageBeginPage( storage, fileName, &storageObject, &holder, null );
         if ( result == 0 )
         {
             byte *tag = TStorageFindTag( ( byte * )holder->Data, 6, tagId );
@@ -736,11 +736,7 @@ internal partial class Module
         StorageObjectStruct *storageObject;
         TransactionStruct *transaction = null;
         PageHolderStruct *holder = null;
-        int result = TStorageBegin( storage, fileName, 0, &storageObject, null, null, &transaction );
-        if ( result == 0 )
-        {
-            result = TStorageObjectPage( storageObject, transaction, &holder );
-        }
+        int result = TStorageBeginPage( storage, fileName, &storageObject, &holder, &transaction );
         if ( result == 0 )
         {
             result = TStorageSetTag( storage, ( byte * )holder->Data, 6, tagId, tagDataLength, tagData, tagDataLength );
@@ -754,11 +750,7 @@ internal partial class Module
         StorageObjectStruct *storageObject;
         TransactionStruct *transaction = null;
         PageHolderStruct *holder = null;
-        int result = TStorageBegin( storage, fileName, 0, &storageObject, null, null, &transaction );
-        if ( result == 0 )
-        {
-            result = TStorageObjectPage( storageObject, transaction, &holder );
-        }
+        int result = TStorageBeginPage( storage, fileName, &storageObject, &holder, &transaction );
         if ( result == 0 )
         {
             byte *tag = TStorageFindTag( ( byte * )holder->Data, 6, tagId );
@@ -809,19 +801,18 @@ internal partial class Module
     {
         StorageObjectStruct *storageObject;
         PageHolderStruct *holder = null;
-        int result = TStorageBegin( storage, linkName, 0, &storageObject, null, null, null );
-        if ( result == 0 && ( ( ( ObjectHolderStruct * )storageObject->Holder )->Entry.Attributes & 32u ) == 0u )
-        {
-            result = -51;
-        }
+        int result = TStorageBeginPage( storage, linkName, &storageObject, &holder, null );
         if ( result == 0 )
         {
-            result = TStorageObjectPage( storageObject, null, &holder );
-        }
-        if ( result == 0 )
-        {
-            ushort *destination = ( ushort * )( TStorageFindTag( ( byte * )holder->Data, 5, 0u ) + 12 );
-            *( int * )destinationName = ( int )StoreWideStrNNew( destination, wcslen( destination ) );
+            byte *tag = TStorageFindTag( ( byte * )holder->Data, 5, 0u );
+            if ( tag == null )
+            {
+                result = -51;
+            }
+            else
+            {
+                *( int * )destinationName = ( int )StoreWideStrNNew( ( ushort * )( tag + 12 ), wcslen( ( ushort * )( tag + 12 ) ) );
+            }
             TStorageReleasePage( holder );
         }
         return TStorageEnd( storage, storageObject, null, result );
