@@ -936,8 +936,6 @@ internal partial class Module
         {
             TStorageFreePageHolder( storage, ( PageHolderStruct * )( ( int * )pages->Items )[0] );
         }
-        PageHolderStruct *pageCache = ( PageHolderStruct * )&storage->PageCache;
-        pageCache->Next = pageCache->Prev = ( int )pageCache;
         storage->Active = 0;
         return TStorageFileClose( storage, &storage->File );
     }
