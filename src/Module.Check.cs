@@ -72,7 +72,7 @@ internal partial class Module
                 DirectoryEntryStruct entry = *( DirectoryEntryStruct * )( ( byte * )holder->Data + offset );
                 if ( !directory && entry.ObjectId != 0u )
                 {
-                    result = TStorageWalkChain( storage, transaction, pages, references, refs, problems, objectId, 34, page, offset, entry.ObjectId, &chained );
+                    result = TStorageWalkChain( storage, transaction, pages, references, refs, problems, objectId, 34, page, offset, TStorageOrder( storage, entry.ObjectId ), &chained );
                 }
                 if ( !directory || entry.ObjectId == 0u )
                 {

@@ -139,8 +139,9 @@ internal partial class Module
     }
 
     // A compressed file's data chain holds a table of { FirstPage; StoredSize } per cluster of
-    // PagesPerCluster payloads; each cluster is a chain of its own holding PackZLib's output (or
-    // the custom compression's), or the raw bytes (top bit of the size) when they do not shrink.
+    // PagesPerCluster payloads, in the storage's byte order (TStorageOrder); each cluster is a
+    // chain of its own holding PackZLib's output (or the custom compression's), or the raw bytes
+    // (top bit of the size) when they do not shrink.
     unsafe static int TStorageClustersIO( StorageFileHandlerStruct *handler, ulong offset, byte *buffer, uint count, sbyte write )
     {
         uint clusterSize = handler->PagesPerCluster * ( ( StorageStruct * )handler->Storage )->PagePayload;
@@ -170,6 +171,13 @@ internal partial class Module
             count -= done;
         }
         return result;
+    }
+
+    // A number kept in the storage's byte order where the page swap does not reach it (the cluster
+    // table, PackZLib's prefix); the same call turns it either way.
+    unsafe static uint TStorageOrder( StorageStruct *storage, uint value )
+    {
+        return storage->Swapped != 0 ? SwapLongWord( value ) : value;
     }
 
     unsafe static int TDataClusterUse( StorageFileHandlerStruct *handler, ulong key, DataClusterStruct **cluster )
@@ -206,6 +214,8 @@ internal partial class Module
         StorageStruct *storage = ( StorageStruct * )handler->Storage;
         uint *entry = stackalloc uint[2];
         int result = TStorageDataChainIO( handler, null, cluster->Key * 8ul, ( byte * )entry, 8u, 0, 0, null );
+        entry[0] = TStorageOrder( storage, entry[0] );
+        entry[1] = TStorageOrder( storage, entry[1] );
         if ( result != 0 || entry[0] == 0u )
         {
             return result;
@@ -221,7 +231,7 @@ internal partial class Module
         {
             result = ( storage->HandlerFlags & 2u ) == 0u ? -53 : DataDecompressCallback( storage->UserData, ( sbyte * )packed, stored, ( sbyte * )cluster->Data, &size );
         }
-        else if ( result == 0 && ( *( uint * )packed > size || UnPackZLib( storage, ( sbyte * )packed, stored, ( sbyte * )cluster->Data, &size ) == 0 ) )
+        else if ( result == 0 && ( TStorageOrder( storage, *( uint * )packed ) > size || UnPackZLib( storage, ( sbyte * )packed, stored, ( sbyte * )cluster->Data, &size ) == 0 ) )
         {
             result = -52;
         }
@@ -241,6 +251,7 @@ internal partial class Module
         byte *packed = ( byte * )malloc( stored );
         sbyte shrunk = 0;
         int result = TStorageDataChainIO( handler, transaction, cluster->Key * 8ul, ( byte * )entry, 8u, 0, 0, null );
+        entry[0] = TStorageOrder( storage, entry[0] );
         if ( result == 0 && handler->Compression == 2u )
         {
             result = ( storage->HandlerFlags & 2u ) == 0u ? -53 : DataCompressCallback( storage->UserData, ( sbyte * )cluster->Data, size, ( sbyte * )packed, &stored, handler->Level );
@@ -264,7 +275,8 @@ internal partial class Module
         {
             result = TStorageTruncateChain( storage, transaction, entry, ( length + storage->PagePayload - 1u ) / storage->PagePayload );
         }
-        entry[1] = stored;
+        entry[0] = TStorageOrder( storage, entry[0] );
+        entry[1] = TStorageOrder( storage, stored );
         if ( result == 0 )
         {
             result = TStorageDataChainIO( handler, transaction, cluster->Key * 8ul, ( byte * )entry, 8u, 1, 0, null );

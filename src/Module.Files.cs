@@ -203,6 +203,7 @@ internal partial class Module
                     result = TStorageDataChainIO( handler, transaction, cluster * 8ul, ( byte * )entry, 8u, 0, 0, null );
                     if ( result == 0 )
                     {
+                        entry[0] = TStorageOrder( storage, entry[0] );
                         result = TStorageTruncateChain( storage, transaction, entry, 0u );
                     }
                     entry[1] = 0u;

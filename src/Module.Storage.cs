@@ -398,7 +398,8 @@ internal partial class Module
         int result = TStorageGetPage( storage, transaction, page, &holder );
         if ( result == 0 )
         {
-            *( uint * )( ( byte * )holder->Data + offset ) = value;
+            // In a data page's payload the reference is a cluster table's, in the storage's order.
+            *( uint * )( ( byte * )holder->Data + offset ) = ( ( BasePageHeaderStruct * )holder->Data )->Type == 34 && offset >= 32u ? TStorageOrder( storage, value ) : value;
             TStorageReleasePage( holder );
         }
         return result;

@@ -113,6 +113,43 @@ public class StorageTests : TempFolder
     }
 
     [Fact]
+    public unsafe void ByteSwappedStorageReadsAndKeepsCompressedFiles()
+    {
+        string file = PathOf("a.st"), swapped = PathOf("s.st");
+        byte[] text = System.Text.Encoding.ASCII.GetBytes(string.Concat(Enumerable.Repeat("line of text 0123456789\n", 3000)));
+        using (var storage = new SolFSStorage(file, true, 512, false, false, '\\', ""))
+        {
+            using (var stream = CreateNew(storage, @"\plain"))
+                stream.Write(Pattern, 0, 5000);
+            storage.SetFileTag(@"\plain", 7, new byte[] { 1, 2, 3 }, 3);
+        }
+        byte[] pages = File.ReadAllBytes(file);
+        StorageStruct *other = Module.TStorageCreate();
+        other->PageSize = 512;
+        other->PagePayload = 480;
+        fixed (byte *data = pages)
+            for (int at = 0; at < pages.Length; at += 512)
+                Module.TStorageSwapData(other, (BasePageHeaderStruct *)(data + at), 0);
+        Module.TStorageDestroy(other);
+        File.WriteAllBytes(swapped, pages);
+        using (var storage = new SolFSStorage(swapped, false, false, '\\'))
+        {
+            using (var stream = OpenExisting(storage, @"\plain"))
+                Assert.Equal(Pattern.Take(5000), ReadAll(stream));
+            Assert.Equal(new byte[] { 1, 2, 3 }, storage.GetFileTag(@"\plain", 7));
+            using (var stream = new SolFSStream(storage, @"\z", true, true, true, false, false, null, SolFSEncryption.ecNoEncryption, 0, SolFSCompression.crZLib, 6, 4))
+                stream.Write(text, 0, text.Length);
+            storage.DeleteFile(@"\plain");
+            Assert.True(storage.Compact());
+        }
+        using (var storage = new SolFSStorage(swapped, false, false, '\\'))
+        using (var stream = OpenExisting(storage, @"\z"))
+            Assert.Equal(text, ReadAll(stream));
+        Assert.Equal(pages.Take(2), File.ReadAllBytes(swapped).Take(2));
+        Assert.NotEqual(pages.Take(2), File.ReadAllBytes(file).Take(2));
+    }
+
+    [Fact]
     public void CallbackStorageReopensFromItsBytes()
     {
         var memory = new MemoryFiles();
