@@ -1820,7 +1820,7 @@ internal partial class Module
         {
             *( int * )outputSize = *( int * )input;
         }
-        if ( uncompress( output, outputSize, input + 4, inputSize ) == 0 )
+        if ( uncompress( output, outputSize, input + 4, inputSize - 4u ) == 0 )
         {
             if ( *( ( sbyte * )storage + 5 ) != 0 )
             {
