@@ -1,7 +1,7 @@
 using System.Runtime.InteropServices;
 
 // The engine's in-memory structures, at the byte offsets that the existing
-// *( ( int * )x + n ) code reads; see DESIGN.md.
+// *( ( int * )x + n ) code reads; see ../shared/DESIGN.md.
 
 [StructLayout( LayoutKind.Explicit, Size = 600 )]
 internal struct StorageStruct
@@ -213,7 +213,7 @@ public struct StorageSearchStruct
     public long FileSize;
 }
 
-// Named only by code that no job reaches.
+// Named only by the zlib internals and TStorageFreeChange, which nothing calls.
 internal struct z_stream_s { }
 internal struct internal_state { }
 internal struct inflate_state { }
