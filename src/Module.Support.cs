@@ -11,12 +11,7 @@ internal partial class Module
         }
     }
 
-    public static void iw( int code )
-    {
-        CheckError( code );
-    }
-
-    public static SolFS.SolFSStorage ix( uint key )
+    public static SolFS.SolFSStorage GetStorage( uint key )
     {
         return ( SolFS.SolFSStorage )SolFS.SolFSStorage.Storages[( int )key];
     }

@@ -5,17 +5,7 @@ using System.Security;
 
 internal partial class Module
 {
-    unsafe public static int kp( int p0, sbyte *p1, ulong *p2, ulong *p3 ) { return StorageGetSizes( p0, p1, p2, p3 ); }
-    public static int kq( int p0, sbyte p1 ) { return StorageSetCaseSensitive( p0, p1 ); }
-    unsafe public static int ko( int p0, sbyte *p1 ) { return StorageIsReadOnly( p0, p1 ); }
-    unsafe public static int kr( int p0, sbyte *p1 ) { return StorageCompact( p0, p1 ); }
-    unsafe public static int ks( int p0, ushort *p1, sbyte *p2 ) { return StorageFileExists( p0, p1, p2 ); }
-    unsafe public static int kt( int p0, ushort *p1, uint p2, sbyte p3, ushort *p4, uint p5, sbyte *p6 ) { return StorageCheckFilePassword( p0, p1, p2, p3, p4, p5, p6 ); }
-    unsafe public static int kv( int p0, ushort *p1, sbyte p2, sbyte p3, sbyte p4, sbyte p5, uint p6, ushort *p7, uint p8, uint p9, uint p10, uint p11, int *p12, sbyte p13, sbyte p14 ) { return StorageCreateFileCompressed( p0, p1, p2, p3, p4, p5, p6, p7, p8, p9, p10, p11, p12, p13, p14 ); }
-    unsafe public static int ku( int p0, ushort *p1, sbyte p2, sbyte p3, sbyte p4, sbyte p5, uint p6, ushort *p7, uint p8, int *p9, sbyte p10, sbyte p11 ) { return StorageCreateFileCompressed( p0, p1, p2, p3, p4, p5, p6, p7, p8, 0u, 0u, 1u, p9, p10, p11 ); }
-    unsafe public static int ki( ushort *p0, sbyte p1, uint p2, ushort *p3, int *p4, ushort p5, sbyte p6, sbyte p7 ) { return StorageCreate( p0, p1, p2, p3, p4, p5, p6, p7 ); }
-    unsafe public static int kk( ushort *p0, int *p1, ushort p2, sbyte p3, sbyte p4 ) { return StorageOpen( p0, p1, p2, p3, p4 ); }
-    unsafe public static int kl( ushort *p0, int *p1, ushort p2, sbyte p3, sbyte p4 ) { return StorageOpenReadOnly( p0, p1, p2, p3, p4 ); }
+    unsafe public static int StorageCreateFile( int storage, ushort *fileName, sbyte openExisting, sbyte createNew, sbyte readEnabled, sbyte writeEnabled, uint encryption, ushort *password, uint passwordLength, int *file, sbyte shareDenyRead, sbyte shareDenyWrite ) { return StorageCreateFileCompressed( storage, fileName, openExisting, createNew, readEnabled, writeEnabled, encryption, password, passwordLength, 0u, 0u, 1u, file, shareDenyRead, shareDenyWrite ); }
 
     unsafe public static uint adler32( uint adler, byte *buffer, uint length )
     {
@@ -202,7 +192,7 @@ internal partial class Module
         int result = default( int );
         if ( UserData != 0 )
         {
-            SolFS.SolFSStorage storage = ix( UserData );
+            SolFS.SolFSStorage storage = GetStorage( UserData );
             uint file = ( uint )( *File );
             storage.OnFileCreate( storage, new string( ( char * )FileName ), ref file, Overwrite != 0, IsJournalFile != 0, ref result );
             *File = ( int )file;
@@ -220,7 +210,7 @@ internal partial class Module
         if ( UserData != 0 )
         {
             bool readOnly = ( *ReadOnly != 0 );
-            SolFS.SolFSStorage storage = ix( UserData );
+            SolFS.SolFSStorage storage = GetStorage( UserData );
             uint file = ( uint )( *File );
             storage.OnFileOpen( storage, new string( ( char * )FileName ), ref file, ref readOnly, IsJournalFile != 0, ref result );
             *File = ( int )file;
@@ -238,7 +228,7 @@ internal partial class Module
         int result = default( int );
         if ( UserData != 0 )
         {
-            SolFS.SolFSStorage storage = ix( UserData );
+            SolFS.SolFSStorage storage = GetStorage( UserData );
             uint file = ( uint )( *File );
             storage.OnFileClose( storage, ref file, ref result );
             *File = ( int )file;
@@ -255,7 +245,7 @@ internal partial class Module
         int result = default( int );
         if ( UserData != 0 )
         {
-            SolFS.SolFSStorage storage = ix( UserData );
+            SolFS.SolFSStorage storage = GetStorage( UserData );
             storage.OnFileFlush( storage, File, ref result );
         }
         else
@@ -270,7 +260,7 @@ internal partial class Module
         int result = default( int );
         if ( UserData != 0 )
         {
-            SolFS.SolFSStorage storage = ix( UserData );
+            SolFS.SolFSStorage storage = GetStorage( UserData );
             storage.OnFileDelete( storage, new string( ( char * )FileName ), ref result );
         }
         else
@@ -285,7 +275,7 @@ internal partial class Module
         int result = default( int );
         if ( UserData != 0 )
         {
-            SolFS.SolFSStorage storage = ix( UserData );
+            SolFS.SolFSStorage storage = GetStorage( UserData );
             ulong size = 0uL;
             storage.OnFileGetSize( storage, File, ref size, ref result );
             *( long * )Size = ( long )size;
@@ -302,7 +292,7 @@ internal partial class Module
         int result = default( int );
         if ( UserData != 0 )
         {
-            SolFS.SolFSStorage storage = ix( UserData );
+            SolFS.SolFSStorage storage = GetStorage( UserData );
             storage.OnFileSetSize( storage, File, NewSize, ref result );
         }
         else
@@ -317,7 +307,7 @@ internal partial class Module
         int result = default( int );
         if ( UserData != 0 )
         {
-            SolFS.SolFSStorage storage = ix( UserData );
+            SolFS.SolFSStorage storage = GetStorage( UserData );
             storage.OnFileSeek( storage, File, Offset, Origin, ref result );
         }
         else
@@ -332,7 +322,7 @@ internal partial class Module
         int result = default( int );
         if ( UserData != 0 )
         {
-            SolFS.SolFSStorage storage = ix( UserData );
+            SolFS.SolFSStorage storage = GetStorage( UserData );
             byte[] data = new byte[( int )Count];
             data.Initialize();
             storage.OnFileRead( storage, File, data, Count, ref result );
@@ -351,7 +341,7 @@ internal partial class Module
         int result = default( int );
         if ( UserData != 0 )
         {
-            SolFS.SolFSStorage storage = ix( UserData );
+            SolFS.SolFSStorage storage = GetStorage( UserData );
             byte[] data = new byte[( int )Count];
             data.Initialize();
             IntPtr source = new IntPtr( Buffer );
@@ -370,7 +360,7 @@ internal partial class Module
         int result = default( int );
         if ( UserData != 0 )
         {
-            SolFS.SolFSStorage storage = ix( UserData );
+            SolFS.SolFSStorage storage = GetStorage( UserData );
             byte[] data = new byte[( int )Count];
             data.Initialize();
             IntPtr source = new IntPtr( Buffer );
@@ -393,7 +383,7 @@ internal partial class Module
         int result = default( int );
         if ( UserData != 0 )
         {
-            SolFS.SolFSStorage storage = ix( UserData );
+            SolFS.SolFSStorage storage = GetStorage( UserData );
             byte[] data = new byte[( int )Count];
             data.Initialize();
             IntPtr source = new IntPtr( Buffer );
@@ -418,7 +408,7 @@ internal partial class Module
         int result = default( int );
         if ( UserData != 0 )
         {
-            SolFS.SolFSStorage storage = ix( UserData );
+            SolFS.SolFSStorage storage = GetStorage( UserData );
             byte[] key = new byte[( int )KeyLength];
             key.Initialize();
             IntPtr keySource = new IntPtr( ( void * )Key );
@@ -443,7 +433,7 @@ internal partial class Module
         int result = default( int );
         if ( UserData != 0 )
         {
-            SolFS.SolFSStorage storage = ix( UserData );
+            SolFS.SolFSStorage storage = GetStorage( UserData );
             byte[] key = new byte[( int )KeyLength];
             key.Initialize();
             IntPtr keySource = new IntPtr( ( void * )Key );
@@ -468,7 +458,7 @@ internal partial class Module
         int result = default( int );
         if ( UserData != 0 )
         {
-            SolFS.SolFSStorage storage = ix( UserData );
+            SolFS.SolFSStorage storage = GetStorage( UserData );
             byte[] input = new byte[( int )InSize];
             input.Initialize();
             IntPtr source = new IntPtr( ( void * )InData );
@@ -493,7 +483,7 @@ internal partial class Module
         int result = default( int );
         if ( UserData != 0 )
         {
-            SolFS.SolFSStorage storage = ix( UserData );
+            SolFS.SolFSStorage storage = GetStorage( UserData );
             byte[] input = new byte[( int )InSize];
             input.Initialize();
             IntPtr source = new IntPtr( ( void * )InData );
@@ -517,7 +507,7 @@ internal partial class Module
     {
         if ( UserData != 0 )
         {
-            SolFS.SolFSStorage storage = ix( UserData );
+            SolFS.SolFSStorage storage = GetStorage( UserData );
             bool stop = *Stop != 0;
             storage.OnProgress( storage, Operation, Progress, Total, CanStop, ref stop );
             *Stop = ( sbyte )( stop ? 1 : 0 );
@@ -1592,9 +1582,9 @@ internal partial class Module
         if ( storage == 0 ) { return -24; } else { return TStorageGetInfo( ( StorageStruct * )storage, pageSize, info ); }
     }
 
-    unsafe public static int StorageGetSizes( int storage, sbyte *flag, ulong *totalSize, ulong *freeSize )
+    unsafe public static int StorageGetSizes( int storage, sbyte *fixedSize, ulong *totalSize, ulong *freeSize )
     {
-        if ( storage == 0 ) { return -24; } else { return TStorageGetSizes( ( StorageStruct * )storage, flag, totalSize, freeSize ); }
+        if ( storage == 0 ) { return -24; } else { return TStorageGetSizes( ( StorageStruct * )storage, fixedSize, totalSize, freeSize ); }
     }
 
     unsafe public static int StorageSetCaseSensitive( int storage, sbyte caseSensitive )
@@ -1732,9 +1722,9 @@ internal partial class Module
         if ( storage == 0 ) { return -24; } else { return TStorageFindClose( ( StorageStruct * )storage, search ); }
     }
 
-    unsafe public static int StorageCreateFileCompressed( int storage, ushort *fileName, sbyte option1, sbyte option2, sbyte option3, sbyte option4, uint encryption, ushort *password, uint passwordLength, uint compression, uint compressionLevel, uint pagesPerCluster, int *file, sbyte option5, sbyte option6 )
+    unsafe public static int StorageCreateFileCompressed( int storage, ushort *fileName, sbyte openExisting, sbyte createNew, sbyte readEnabled, sbyte writeEnabled, uint encryption, ushort *password, uint passwordLength, uint compression, uint compressionLevel, uint pagesPerCluster, int *file, sbyte shareDenyRead, sbyte shareDenyWrite )
     {
-        if ( storage == 0 ) { return -24; } else { return TStorageCreateFile( ( StorageStruct * )storage, fileName, option1, option2, option3, option4, option5, option6, 1u, encryption, password, passwordLength, compression, compressionLevel, pagesPerCluster, ( StorageFileHandlerStruct ** )file, 0u ); }
+        if ( storage == 0 ) { return -24; } else { return TStorageCreateFile( ( StorageStruct * )storage, fileName, openExisting, createNew, readEnabled, writeEnabled, shareDenyRead, shareDenyWrite, 1u, encryption, password, passwordLength, compression, compressionLevel, pagesPerCluster, ( StorageFileHandlerStruct ** )file, 0u ); }
     }
 
     unsafe public static int StorageCloseFile( int file )

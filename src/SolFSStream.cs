@@ -52,17 +52,17 @@ namespace SolFS
         {
             CheckClosed();
             // A negative length becomes a very large unsigned size after the cast.
-            Module.iw(Module.StorageSetFileSizeLong(m_Stream, (ulong)value));
+            Module.CheckError(Module.StorageSetFileSizeLong(m_Stream, (ulong)value));
         }
         public override void Flush()
         {
             CheckClosed();
-            Module.iw(Module.StorageFlushFile(m_Stream));
+            Module.CheckError(Module.StorageFlushFile(m_Stream));
         }
         public override void Close()
         {
             CheckClosed();
-            Module.iw(Module.StorageCloseFile(m_Stream));
+            Module.CheckError(Module.StorageCloseFile(m_Stream));
             // Clearing the handle and marking the stream closed makes later calls fail in
             // CheckClosed; a second Close also fails there.
             m_Stream = 0;
@@ -97,7 +97,7 @@ namespace SolFS
                 try
                 {
                     int stream = 0;
-                    Module.iw(Module.StorageCreateFileCompressed(storage.getHandle(), fileNamePtr, (sbyte)(openExisting ? 1 : 0), (sbyte)(createNew ? 1 : 0), (sbyte)(readEnabled ? 1 : 0), (sbyte)(writeEnabled ? 1 : 0), encryption, passwordPtr, password == null ? 0u : (uint)password.Length, (uint)compression, compressionLevel, pagesPerCluster, &stream, (sbyte)(shareDenyRead ? 1 : 0), (sbyte)(shareDenyWrite ? 1 : 0)));
+                    Module.CheckError(Module.StorageCreateFileCompressed(storage.getHandle(), fileNamePtr, (sbyte)(openExisting ? 1 : 0), (sbyte)(createNew ? 1 : 0), (sbyte)(readEnabled ? 1 : 0), (sbyte)(writeEnabled ? 1 : 0), encryption, passwordPtr, password == null ? 0u : (uint)password.Length, (uint)compression, compressionLevel, pagesPerCluster, &stream, (sbyte)(shareDenyRead ? 1 : 0), (sbyte)(shareDenyWrite ? 1 : 0)));
                     m_Stream = stream;
                     m_Closed = false;
                 }
@@ -124,7 +124,7 @@ namespace SolFS
             unsafe
             {
                 fixed (byte *p = buffer)
-                    Module.iw(Module.StorageReadFile(m_Stream, p + offset, count, &read));
+                    Module.CheckError(Module.StorageReadFile(m_Stream, p + offset, count, &read));
             }
             m_Position += read;
             return (int)read;
@@ -137,7 +137,7 @@ namespace SolFS
             unsafe
             {
                 fixed (byte *p = buffer)
-                    Module.iw(Module.StorageWriteFile(m_Stream, p + offset, count, &written));
+                    Module.CheckError(Module.StorageWriteFile(m_Stream, p + offset, count, &written));
             }
             m_Position += written;
         }
@@ -148,7 +148,7 @@ namespace SolFS
             ulong position = 0;
             unsafe
             {
-                Module.iw(Module.StorageSeekFileLong(m_Stream, offset, (ushort)origin, &position));
+                Module.CheckError(Module.StorageSeekFileLong(m_Stream, offset, (ushort)origin, &position));
             }
             m_Position = (long)position;
             return m_Position;
