@@ -51,7 +51,7 @@ internal partial class Module
     {
         StorageHeaderStruct *header = TStorageHeader( storage );
         uint objectId = objectEntry->ObjectId, count = 0u, chained;
-        bool directory = ( objectEntry->Attributes & 2u ) != 0u;
+        bool directory = ( objectEntry->Attributes & SolFS.SolFSFileAttribute.attrDirectory ) != 0u;
         PageHolderStruct *holder = null, written = null;
         int result = TStorageLoadPage( storage, objectEntry->ObjectPage, &holder );
         if ( result != 0 )

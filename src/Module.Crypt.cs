@@ -105,8 +105,8 @@ internal partial class Module
         }
         if ( result == 0 )
         {
-            uint attributes = ( ( ObjectHolderStruct * )storageObject->Holder )->Entry.Attributes & ~24u;
-            result = TStorageSetAttributes( storage, transaction, storageObject, attributes | ( handler->Compression != 0u ? 8u : 0u ) | ( handler->Encryption != 0u ? 16u : 0u ) );
+            uint attributes = ( ( ObjectHolderStruct * )storageObject->Holder )->Entry.Attributes & ~( uint )( SolFS.SolFSFileAttribute.attrCompressed | SolFS.SolFSFileAttribute.attrEncrypted );
+            result = TStorageSetAttributes( storage, transaction, storageObject, attributes | ( handler->Compression != 0u ? SolFS.SolFSFileAttribute.attrCompressed : 0u ) | ( handler->Encryption != 0u ? SolFS.SolFSFileAttribute.attrEncrypted : 0u ) );
         }
         return result;
     }

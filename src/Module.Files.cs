@@ -385,7 +385,7 @@ internal partial class Module
         {
             result = -44;
         }
-        else if ( result == 0 && ( entry.Attributes & 2u ) != 0u )
+        else if ( result == 0 && ( entry.Attributes & SolFS.SolFSFileAttribute.attrDirectory ) != 0u )
         {
             result = -57;
         }
@@ -398,7 +398,7 @@ internal partial class Module
             result = TStorageStartTransaction( storage, &transaction, 1u );
             if ( result == 0 )
             {
-                result = TStorageCreateObject( storage, transaction, directory, name, length, 1u, &storageObject );
+                result = TStorageCreateObject( storage, transaction, directory, name, length, SolFS.SolFSFileAttribute.attrFile, &storageObject );
             }
             if ( result == 0 )
             {

@@ -108,7 +108,7 @@ internal partial class Module
             {
                 ++rest;
             }
-            if ( ( ( ( ObjectHolderStruct * )current->Holder )->Entry.Attributes & 2u ) == 0u )
+            if ( ( ( ( ObjectHolderStruct * )current->Holder )->Entry.Attributes & SolFS.SolFSFileAttribute.attrDirectory ) == 0u )
             {
                 result = -43;
             }
@@ -485,7 +485,7 @@ internal partial class Module
         int result = TStorageBegin( storage, directoryName, 1, &directory, &name, &length, &transaction );
         if ( result == 0 )
         {
-            result = TStorageCreateObject( storage, transaction, directory, name, length, 2u, &created );
+            result = TStorageCreateObject( storage, transaction, directory, name, length, SolFS.SolFSFileAttribute.attrDirectory, &created );
         }
         return TStorageEnd( storage, created != null ? created : directory, transaction, result );
     }
@@ -529,7 +529,7 @@ internal partial class Module
         if ( result == 0 )
         {
             ObjectHolderStruct *holder = ( ObjectHolderStruct * )storageObject->Holder;
-            bool directory = ( holder->Entry.Attributes & 2u ) != 0u;
+            bool directory = ( holder->Entry.Attributes & SolFS.SolFSFileAttribute.attrDirectory ) != 0u;
             int scanned = directory ? TStorageScanDirectory( storage, storageObject, &position, null, 0u, 0, &entry, &page, &slot ) : -42;
             if ( storageObject->Parent == 0 )
             {
@@ -782,7 +782,7 @@ internal partial class Module
         int result = TStorageBegin( storage, linkName, 1, &directory, &name, &length, &transaction );
         if ( result == 0 )
         {
-            result = TStorageCreateObject( storage, transaction, directory, name, length, 33u, &created );
+            result = TStorageCreateObject( storage, transaction, directory, name, length, SolFS.SolFSFileAttribute.attrFile | SolFS.SolFSFileAttribute.attrSymLink, &created );
         }
         if ( result == 0 )
         {

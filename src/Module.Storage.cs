@@ -789,7 +789,7 @@ internal partial class Module
         header->NextObjectId = 2u;
         header->Root.ObjectId = 1u;
         header->Root.ObjectPage = 2u;
-        header->Root.Attributes = 2u;
+        header->Root.Attributes = SolFS.SolFSFileAttribute.attrDirectory;
         if ( logo != null )
         {
             header->LogoLength = ( ushort )Math.Min( wcslen( logo ), 64u );
@@ -809,7 +809,7 @@ internal partial class Module
             }
             if ( result == 0 )
             {
-                TStorageInitObjectPage( storage, holder, 2u );
+                TStorageInitObjectPage( storage, holder, SolFS.SolFSFileAttribute.attrDirectory );
                 TStorageReleasePage( holder );
             }
             result = TStorageFinish( storage, transaction, result );

@@ -838,7 +838,7 @@ internal partial class Module
         {
             *( int * )( data + 4 ) = ( int )SwapLongWord( ( uint )*( int * )( data + 4 ) );
             *( int * )( data + 8 ) = ( int )SwapLongWord( ( uint )*( int * )( data + 8 ) );
-            if ( pageType == 22350u )
+            if ( pageType == HeaderPageType )
             {
                 *( ushort * )( data + 12 ) = SwapWord( *( ushort * )( data + 12 ) );
                 ushort *text = ( ushort * )( data + 14 );
