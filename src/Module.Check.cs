@@ -19,7 +19,7 @@ internal partial class Module
     // Follows a chain whose first page is referred to at (referrer, offset). Each page must pass
     // TStorageCheckPage and be reached only once; the chain is cut before the first that does
     // not (with a transaction, by setting that reference to 0). *count gets the good pages.
-    unsafe static int TStorageWalkChain( StorageStruct *storage, TransactionStruct *transaction, AnyPageHeaderStruct *pages, uint *references, ulong *refs, int *problems, uint owner, ushort type, uint referrer, uint offset, uint page, uint *count )
+    unsafe static int TStorageWalkChain( StorageStruct *storage, TransactionStruct *transaction, AnyPageHeaderStruct *pages, uint *references, ulong *referrers, int *problems, uint owner, ushort type, uint referrer, uint offset, uint page, uint *count )
     {
         uint pageCount = TStorageHeader( storage )->PageCount;
         *count = 0u;
@@ -35,7 +35,7 @@ internal partial class Module
                 ( *problems )++;
                 return transaction != null ? TStorageSetReference( storage, transaction, referrer, offset, 0u ) : 0;
             }
-            refs[page] = ( ( ulong )referrer << 32 ) | offset;
+            referrers[page] = ( ( ulong )referrer << 32 ) | offset;
             ( *count )++;
             referrer = page;
             offset = 8u;
@@ -47,7 +47,7 @@ internal partial class Module
     // Walks an object's data: a directory's pages and entries (each checked with
     // TStorageCheckDirectoryEntry; a bad one is cleared), a file's data pages, or a compressed
     // file's table and cluster chains.
-    unsafe static int TStorageWalkObject( StorageStruct *storage, TransactionStruct *transaction, AnyPageHeaderStruct *pages, sbyte *flags, uint *references, ulong *refs, int *problems, DirectoryEntryStruct *objectEntry )
+    unsafe static int TStorageWalkObject( StorageStruct *storage, TransactionStruct *transaction, AnyPageHeaderStruct *pages, sbyte *flags, uint *references, ulong *referrers, int *problems, DirectoryEntryStruct *objectEntry )
     {
         StorageHeaderStruct *header = TStorageHeader( storage );
         uint objectId = objectEntry->ObjectId, count = 0u, chained;
@@ -61,7 +61,7 @@ internal partial class Module
         uint first = *( uint * )( ( byte * )holder->Data + 28 );
         bool compressed = TStorageFindTag( ( byte * )holder->Data, 3, 0u ) != null;
         TStorageReleasePage( holder );
-        result = TStorageWalkChain( storage, transaction, pages, references, refs, problems, objectId, ( ushort )( directory ? 33 : 34 ), objectEntry->ObjectPage, 28u, first, &count );
+        result = TStorageWalkChain( storage, transaction, pages, references, referrers, problems, objectId, ( ushort )( directory ? 33 : 34 ), objectEntry->ObjectPage, 28u, first, &count );
         for ( uint i = 0u, page = first; result == 0 && i < count && ( directory || compressed ); ++i, page = pages[page].Header.Next )
         {
             result = TStorageLoadPage( storage, page, &holder );
@@ -72,7 +72,7 @@ internal partial class Module
                 DirectoryEntryStruct entry = *( DirectoryEntryStruct * )( ( byte * )holder->Data + offset );
                 if ( !directory && entry.ObjectId != 0u )
                 {
-                    result = TStorageWalkChain( storage, transaction, pages, references, refs, problems, objectId, 34, page, offset, TStorageOrder( storage, entry.ObjectId ), &chained );
+                    result = TStorageWalkChain( storage, transaction, pages, references, referrers, problems, objectId, 34, page, offset, TStorageOrder( storage, entry.ObjectId ), &chained );
                 }
                 if ( !directory || entry.ObjectId == 0u )
                 {
@@ -91,14 +91,14 @@ internal partial class Module
                 {
                     continue;
                 }
-                refs[entry.ObjectPage] = ( ( ulong )page << 32 ) | ( offset + 4u );
+                referrers[entry.ObjectPage] = ( ( ulong )page << 32 ) | ( offset + 4u );
                 if ( entry.NamePage != 0u )
                 {
-                    refs[entry.NamePage] = ( ( ulong )page << 32 ) | ( offset + 16u );
+                    referrers[entry.NamePage] = ( ( ulong )page << 32 ) | ( offset + 16u );
                 }
                 if ( entry.ObjectId < header->NextObjectId )
                 {
-                    result = TStorageWalkObject( storage, transaction, pages, flags, references, refs, problems, &entry );
+                    result = TStorageWalkObject( storage, transaction, pages, flags, references, referrers, problems, &entry );
                 }
                 else
                 {
@@ -111,10 +111,10 @@ internal partial class Module
     }
 
     // Walks every chain reachable from the header, counting in references how often each page is
-    // reached and noting in refs where each is referred to (page << 32 | offset). With a
+    // reached and noting in referrers where each is referred to (page << 32 | offset). With a
     // transaction it repairs as it goes, and rebuilds the free list from the pages nothing
     // reaches when it is not exactly those. With progress, ProgressCallback sees the pages read.
-    unsafe static int TStorageWalk( StorageStruct *storage, TransactionStruct *transaction, uint *references, ulong *refs, int *problems, sbyte progress )
+    unsafe static int TStorageWalk( StorageStruct *storage, TransactionStruct *transaction, uint *references, ulong *referrers, int *problems, sbyte progress )
     {
         StorageHeaderStruct *header = TStorageHeader( storage );
         uint pageCount = header->PageCount, count, unused = 0u, seen = 0u, first = 0u;
@@ -139,18 +139,18 @@ internal partial class Module
             }
         }
         references[0] = references[1] = 1u;
-        refs[2] = 176ul;
+        referrers[2] = 176ul;
         if ( result == 0 && TStorageCheckDirectoryEntry( storage, &root, pages, flags, references, 1u, pageCount, null ) == 0 )
         {
             result = -55;
         }
         if ( result == 0 )
         {
-            result = TStorageWalkChain( storage, transaction, pages, references, refs, problems, 0u, 34, 1u, 8u, pages[1].Header.Next, &count );
+            result = TStorageWalkChain( storage, transaction, pages, references, referrers, problems, 0u, 34, 1u, 8u, pages[1].Header.Next, &count );
         }
         if ( result == 0 )
         {
-            result = TStorageWalkObject( storage, transaction, pages, flags, references, refs, problems, &root );
+            result = TStorageWalkObject( storage, transaction, pages, flags, references, referrers, problems, &root );
         }
         for ( uint i = 3u; i < pageCount; ++i )
         {
@@ -207,8 +207,8 @@ internal partial class Module
         }
         StoreEnterCriticalSection( storage->Lock );
         uint *references = ( uint * )StoreAllocZero( pageCount * 4u ), moved = ( uint * )StoreAllocZero( pageCount * 4u );
-        ulong *refs = ( ulong * )StoreAllocZero( pageCount * 8u );
-        result = TStorageWalk( storage, null, references, refs, &problems, 0 );
+        ulong *referrers = ( ulong * )StoreAllocZero( pageCount * 8u );
+        result = TStorageWalk( storage, null, references, referrers, &problems, 0 );
         if ( result == 0 )
         {
             result = problems != 0 ? -55 : TStorageStartTransaction( storage, &transaction, 1u );
@@ -236,8 +236,8 @@ internal partial class Module
             }
             if ( result == 0 )
             {
-                uint referrer = ( uint )( refs[source] >> 32 );
-                result = TStorageSetReference( storage, transaction, referrer > source ? moved[referrer] : referrer, ( uint )refs[source], target );
+                uint referrer = ( uint )( referrers[source] >> 32 );
+                result = TStorageSetReference( storage, transaction, referrer > source ? moved[referrer] : referrer, ( uint )referrers[source], target );
             }
             references[target] = 1u;
             moved[source] = target;
@@ -267,7 +267,7 @@ internal partial class Module
         }
         free( references );
         free( moved );
-        free( refs );
+        free( referrers );
         StoreLeaveCriticalSection( storage->Lock );
         return result;
     }
@@ -336,10 +336,10 @@ internal partial class Module
         {
             uint pageCount = TStorageHeader( storage )->PageCount;
             uint *references = ( uint * )StoreAllocZero( pageCount * 4u );
-            ulong *refs = ( ulong * )StoreAllocZero( pageCount * 8u );
-            result = TStorageWalk( storage, transaction, references, refs, &problems, ( sbyte )( userData != 0u ? 1 : 0 ) );
+            ulong *referrers = ( ulong * )StoreAllocZero( pageCount * 8u );
+            result = TStorageWalk( storage, transaction, references, referrers, &problems, ( sbyte )( userData != 0u ? 1 : 0 ) );
             free( references );
-            free( refs );
+            free( referrers );
         }
         if ( transaction != null )
         {

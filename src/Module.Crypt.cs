@@ -249,19 +249,19 @@ internal partial class Module
         uint size = cluster->Size, stored = size + 64u;
         uint *entry = stackalloc uint[2];
         byte *packed = ( byte * )malloc( stored );
-        sbyte shrunk = 0;
+        sbyte compressed = 0;
         int result = TStorageDataChainIO( handler, transaction, cluster->Key * 8ul, ( byte * )entry, 8u, 0, 0, null );
         entry[0] = TStorageOrder( storage, entry[0] );
         if ( result == 0 && handler->Compression == 2u )
         {
             result = ( storage->HandlerFlags & 2u ) == 0u ? -53 : DataCompressCallback( storage->UserData, ( sbyte * )cluster->Data, size, ( sbyte * )packed, &stored, handler->Level );
-            shrunk = 1;
+            compressed = 1;
         }
         else if ( result == 0 )
         {
-            shrunk = PackZLib( storage, ( sbyte * )cluster->Data, size, ( sbyte * )packed, &stored, handler->Compression == 1u ? uint.MaxValue : handler->Level );
+            compressed = PackZLib( storage, ( sbyte * )cluster->Data, size, ( sbyte * )packed, &stored, handler->Compression == 1u ? uint.MaxValue : handler->Level );
         }
-        if ( shrunk == 0 || stored >= size )
+        if ( compressed == 0 || stored >= size )
         {
             memmove( packed, ( void * )cluster->Data, size );
             stored = size | 0x80000000u;
@@ -348,7 +348,7 @@ internal partial class Module
 
     // Reads a closed file with its old password and writes it back with new methods (the new
     // encryption and password, or the new compression), in one transaction.
-    unsafe static int TStorageRewriteFile( StorageStruct *storage, ushort *fileName, ushort *oldPassword, uint oldPasswordLength, ushort *newPassword, uint newPasswordLength, uint encryption, uint compression, uint compressionLevel, uint pagesPerCluster, sbyte newEncryption )
+    unsafe static int TStorageRewriteFile( StorageStruct *storage, ushort *fileName, ushort *oldPassword, uint oldPasswordLength, ushort *newPassword, uint newPasswordLength, uint encryption, uint compression, uint compressionLevel, uint pagesPerCluster, sbyte changeEncryption )
     {
         StorageFileHandlerStruct *handler = null;
         TransactionStruct *transaction = null;
@@ -376,7 +376,7 @@ internal partial class Module
         }
         if ( result == 0 )
         {
-            if ( newEncryption != 0 )
+            if ( changeEncryption != 0 )
             {
                 handler->Encryption = encryption;
             }

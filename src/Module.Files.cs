@@ -64,19 +64,19 @@ internal partial class Module
             if ( at == sequence )
             {
                 uint done = Math.Min( count, payload - within );
-                byte *source = data;
+                byte *content = data;
                 if ( crypt != 0 )
                 {
                     result = TStorageCrypt( storage, handler, data, plain, objectId, at, 0 );
-                    source = plain;
+                    content = plain;
                 }
                 if ( write == 0 )
                 {
-                    memmove( buffer, source + within, done );
+                    memmove( buffer, content + within, done );
                 }
                 else
                 {
-                    memmove( source + within, buffer, done );
+                    memmove( content + within, buffer, done );
                     if ( crypt != 0 && result == 0 )
                     {
                         result = TStorageCrypt( storage, handler, plain, data, objectId, at, 1 );

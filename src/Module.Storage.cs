@@ -127,12 +127,12 @@ internal partial class Module
                 return FileCreateCallback( storage->UserData, fileName, file, ( sbyte )( disposition == 2u ? 1 : 0 ), journal );
             }
             sbyte readOnly = storage->ReadOnly;
-            int opened = FileOpenCallback( storage->UserData, fileName, file, &readOnly, journal );
+            int result = FileOpenCallback( storage->UserData, fileName, file, &readOnly, journal );
             if ( journal == 0 )
             {
                 storage->ReadOnly = readOnly;
             }
-            return opened;
+            return result;
         }
         sbyte *name = StoreAnsiName( fileName );
         void *handle = CreateFileA( name, storage->ReadOnly != 0 ? 0x80000000u : 0xC0000000u, storage->ReadOnly != 0 ? 3u : 1u, null, disposition, 128u, null );
@@ -941,7 +941,7 @@ internal partial class Module
         return TStorageFileClose( storage, &storage->File );
     }
 
-    unsafe public static int StorageCreateCB( ushort *fileName, sbyte overwrite, uint pageSize, ushort *info, int *storageHandle, ushort separator, sbyte useTransactions, sbyte useAccessTime, uint userData )
+    unsafe public static int StorageCreateCB( ushort *fileName, sbyte overwrite, uint pageSize, ushort *logo, int *storageHandle, ushort separator, sbyte useTransactions, sbyte useAccessTime, uint userData )
     {
         StorageStruct *storage = TStorageCreate();
         *storageHandle = ( int )storage;
@@ -954,7 +954,7 @@ internal partial class Module
         TStorageSetSeparator( storage, separator );
         TStorageSetUseTransactions( storage, useTransactions );
         TStorageSetUseAccessTime( storage, useAccessTime );
-        int result = TStorageCreateNew( storage, fileName, logName, 1, overwrite, pageSize, info );
+        int result = TStorageCreateNew( storage, fileName, logName, 1, overwrite, pageSize, logo );
         free( logName );
         if ( result != 0 )
         {
