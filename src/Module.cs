@@ -189,7 +189,7 @@ internal partial class Module
 
     unsafe public static int FileCreateCallback( uint UserData, ushort *FileName, int *File, sbyte Overwrite, sbyte IsJournalFile )
     {
-        int result = default( int );
+        int result = 0;
         if ( UserData != 0 )
         {
             SolFS.SolFSStorage storage = GetStorage( UserData );
@@ -206,7 +206,7 @@ internal partial class Module
 
     unsafe public static int FileOpenCallback( uint UserData, ushort *FileName, int *File, sbyte *ReadOnly, sbyte IsJournalFile )
     {
-        int result = default( int );
+        int result = 0;
         if ( UserData != 0 )
         {
             bool readOnly = ( *ReadOnly != 0 );
@@ -225,7 +225,7 @@ internal partial class Module
 
     unsafe public static int FileCloseCallback( uint UserData, int *File )
     {
-        int result = default( int );
+        int result = 0;
         if ( UserData != 0 )
         {
             SolFS.SolFSStorage storage = GetStorage( UserData );
@@ -242,7 +242,7 @@ internal partial class Module
 
     public static int FileFlushCallback( uint UserData, int File )
     {
-        int result = default( int );
+        int result = 0;
         if ( UserData != 0 )
         {
             SolFS.SolFSStorage storage = GetStorage( UserData );
@@ -257,7 +257,7 @@ internal partial class Module
 
     unsafe public static int FileDeleteCallback( uint UserData, ushort *FileName )
     {
-        int result = default( int );
+        int result = 0;
         if ( UserData != 0 )
         {
             SolFS.SolFSStorage storage = GetStorage( UserData );
@@ -272,13 +272,13 @@ internal partial class Module
 
     unsafe public static int FileGetSizeCallback( uint UserData, int File, ulong *Size )
     {
-        int result = default( int );
+        int result = 0;
         if ( UserData != 0 )
         {
             SolFS.SolFSStorage storage = GetStorage( UserData );
             ulong size = 0uL;
             storage.OnFileGetSize( storage, File, ref size, ref result );
-            *( long * )Size = ( long )size;
+            *Size = size;
         }
         else
         {
@@ -289,7 +289,7 @@ internal partial class Module
 
     public static int FileSetSizeCallback( uint UserData, int File, ulong NewSize )
     {
-        int result = default( int );
+        int result = 0;
         if ( UserData != 0 )
         {
             SolFS.SolFSStorage storage = GetStorage( UserData );
@@ -304,7 +304,7 @@ internal partial class Module
 
     public static int FileSeekCallback( uint UserData, int File, long Offset, ushort Origin )
     {
-        int result = default( int );
+        int result = 0;
         if ( UserData != 0 )
         {
             SolFS.SolFSStorage storage = GetStorage( UserData );
@@ -319,15 +319,13 @@ internal partial class Module
 
     unsafe public static int FileReadCallback( uint UserData, int File, void *Buffer, uint Count )
     {
-        int result = default( int );
+        int result = 0;
         if ( UserData != 0 )
         {
             SolFS.SolFSStorage storage = GetStorage( UserData );
             byte[] data = new byte[( int )Count];
-            data.Initialize();
             storage.OnFileRead( storage, File, data, Count, ref result );
-            IntPtr target = new IntPtr( Buffer );
-            Marshal.Copy( data, 0, target, ( int )Count );
+            Marshal.Copy( data, 0, new IntPtr( Buffer ), ( int )Count );
         }
         else
         {
@@ -338,14 +336,12 @@ internal partial class Module
 
     unsafe public static int FileWriteCallback( uint UserData, int File, void *Buffer, uint Count )
     {
-        int result = default( int );
+        int result = 0;
         if ( UserData != 0 )
         {
             SolFS.SolFSStorage storage = GetStorage( UserData );
             byte[] data = new byte[( int )Count];
-            data.Initialize();
-            IntPtr source = new IntPtr( Buffer );
-            Marshal.Copy( source, data, 0, ( int )Count );
+            Marshal.Copy( new IntPtr( Buffer ), data, 0, ( int )Count );
             storage.OnFileWrite( storage, File, data, Count, ref result );
         }
         else
@@ -357,19 +353,15 @@ internal partial class Module
 
     unsafe public static int HashCalculateCallback( uint UserData, void *Buffer, uint Count, void *HashBuffer )
     {
-        int result = default( int );
+        int result = 0;
         if ( UserData != 0 )
         {
             SolFS.SolFSStorage storage = GetStorage( UserData );
             byte[] data = new byte[( int )Count];
-            data.Initialize();
-            IntPtr source = new IntPtr( Buffer );
-            Marshal.Copy( source, data, 0, ( int )Count );
+            Marshal.Copy( new IntPtr( Buffer ), data, 0, ( int )Count );
             byte[] hash = new byte[32];
-            hash.Initialize();
             storage.OnHashCalculate( storage, data, hash, ref result );
-            IntPtr target = new IntPtr( HashBuffer );
-            Marshal.Copy( hash, 0, target, 32 );
+            Marshal.Copy( hash, 0, new IntPtr( HashBuffer ), 32 );
         }
         else
         {
@@ -380,18 +372,14 @@ internal partial class Module
 
     unsafe public static int HashValidateCallback( uint UserData, void *Buffer, uint Count, void *HashBuffer, sbyte *Valid )
     {
-        int result = default( int );
+        int result = 0;
         if ( UserData != 0 )
         {
             SolFS.SolFSStorage storage = GetStorage( UserData );
             byte[] data = new byte[( int )Count];
-            data.Initialize();
-            IntPtr source = new IntPtr( Buffer );
-            Marshal.Copy( source, data, 0, ( int )Count );
+            Marshal.Copy( new IntPtr( Buffer ), data, 0, ( int )Count );
             byte[] hash = new byte[32];
-            hash.Initialize();
-            IntPtr hashSource = new IntPtr( HashBuffer );
-            Marshal.Copy( hashSource, hash, 0, 32 );
+            Marshal.Copy( new IntPtr( HashBuffer ), hash, 0, 32 );
             bool valid = false;
             storage.OnHashValidate( storage, data, hash, ref valid, ref result );
             *Valid = ( sbyte )( valid ? 1 : 0 );
@@ -405,21 +393,16 @@ internal partial class Module
 
     unsafe public static int DataEncryptCallback( uint UserData, sbyte *Key, uint KeyLength, sbyte *Data, uint DataSize, uint ObjectID, uint PageIndex )
     {
-        int result = default( int );
+        int result = 0;
         if ( UserData != 0 )
         {
             SolFS.SolFSStorage storage = GetStorage( UserData );
             byte[] key = new byte[( int )KeyLength];
-            key.Initialize();
-            IntPtr keySource = new IntPtr( ( void * )Key );
-            Marshal.Copy( keySource, key, 0, ( int )KeyLength );
+            Marshal.Copy( new IntPtr( Key ), key, 0, ( int )KeyLength );
             byte[] data = new byte[( int )DataSize];
-            data.Initialize();
-            IntPtr dataSource = new IntPtr( ( void * )Data );
-            Marshal.Copy( dataSource, data, 0, ( int )DataSize );
+            Marshal.Copy( new IntPtr( Data ), data, 0, ( int )DataSize );
             storage.OnDataEncrypt( storage, key, data, ObjectID, PageIndex, ref result );
-            IntPtr dataTarget = new IntPtr( ( void * )Data );
-            Marshal.Copy( data, 0, dataTarget, ( int )DataSize );
+            Marshal.Copy( data, 0, new IntPtr( Data ), ( int )DataSize );
         }
         else
         {
@@ -430,21 +413,16 @@ internal partial class Module
 
     unsafe public static int DataDecryptCallback( uint UserData, sbyte *Key, uint KeyLength, sbyte *Data, uint DataSize, uint ObjectID, uint PageIndex )
     {
-        int result = default( int );
+        int result = 0;
         if ( UserData != 0 )
         {
             SolFS.SolFSStorage storage = GetStorage( UserData );
             byte[] key = new byte[( int )KeyLength];
-            key.Initialize();
-            IntPtr keySource = new IntPtr( ( void * )Key );
-            Marshal.Copy( keySource, key, 0, ( int )KeyLength );
+            Marshal.Copy( new IntPtr( Key ), key, 0, ( int )KeyLength );
             byte[] data = new byte[( int )DataSize];
-            data.Initialize();
-            IntPtr dataSource = new IntPtr( ( void * )Data );
-            Marshal.Copy( dataSource, data, 0, ( int )DataSize );
+            Marshal.Copy( new IntPtr( Data ), data, 0, ( int )DataSize );
             storage.OnDataDecrypt( storage, key, data, ObjectID, PageIndex, ref result );
-            IntPtr dataTarget = new IntPtr( ( void * )Data );
-            Marshal.Copy( data, 0, dataTarget, ( int )DataSize );
+            Marshal.Copy( data, 0, new IntPtr( Data ), ( int )DataSize );
         }
         else
         {
@@ -455,21 +433,17 @@ internal partial class Module
 
     unsafe public static int DataCompressCallback( uint UserData, sbyte *InData, uint InSize, sbyte *OutData, uint *OutSize, uint CompressionLevel )
     {
-        int result = default( int );
+        int result = 0;
         if ( UserData != 0 )
         {
             SolFS.SolFSStorage storage = GetStorage( UserData );
             byte[] input = new byte[( int )InSize];
-            input.Initialize();
-            IntPtr source = new IntPtr( ( void * )InData );
-            Marshal.Copy( source, input, 0, ( int )InSize );
+            Marshal.Copy( new IntPtr( InData ), input, 0, ( int )InSize );
             byte[] output = new byte[*( ( int * )OutSize )];
-            output.Initialize();
             int outSize = *( ( int * )OutSize );
             storage.OnDataCompress( storage, input, output, ref outSize, CompressionLevel, ref result );
             *( ( int * )OutSize ) = outSize;
-            IntPtr target = new IntPtr( ( void * )OutData );
-            Marshal.Copy( output, 0, target, outSize );
+            Marshal.Copy( output, 0, new IntPtr( OutData ), outSize );
         }
         else
         {
@@ -480,21 +454,17 @@ internal partial class Module
 
     unsafe public static int DataDecompressCallback( uint UserData, sbyte *InData, uint InSize, sbyte *OutData, uint *OutSize )
     {
-        int result = default( int );
+        int result = 0;
         if ( UserData != 0 )
         {
             SolFS.SolFSStorage storage = GetStorage( UserData );
             byte[] input = new byte[( int )InSize];
-            input.Initialize();
-            IntPtr source = new IntPtr( ( void * )InData );
-            Marshal.Copy( source, input, 0, ( int )InSize );
+            Marshal.Copy( new IntPtr( InData ), input, 0, ( int )InSize );
             byte[] output = new byte[*( ( int * )OutSize )];
-            output.Initialize();
             int outSize = *( ( int * )OutSize );
             storage.OnDataDecompress( storage, input, output, ref outSize, ref result );
             *( ( int * )OutSize ) = outSize;
-            IntPtr target = new IntPtr( ( void * )OutData );
-            Marshal.Copy( output, 0, target, outSize );
+            Marshal.Copy( output, 0, new IntPtr( OutData ), outSize );
         }
         else
         {
