@@ -204,16 +204,14 @@ namespace SolFS
 				FileNamePtr = null;
 				else
 				{
-					IntPtr FileNamePtrLocal = System.Runtime.InteropServices.Marshal.StringToBSTR(fileName);
-					FileNamePtr = (ushort *)FileNamePtrLocal.ToPointer();
+					FileNamePtr = (ushort *)System.Runtime.InteropServices.Marshal.StringToBSTR(fileName).ToPointer();
 				}
 				// The logo pointer depends on fileName being null, not on logo.
 				if (fileName == null)
 				LogoPtr = null;
 				else
 				{
-					IntPtr LogoPtrLocal = System.Runtime.InteropServices.Marshal.StringToBSTR(logo);
-					LogoPtr = (ushort *)LogoPtrLocal.ToPointer();
+					LogoPtr = (ushort *)System.Runtime.InteropServices.Marshal.StringToBSTR(logo).ToPointer();
 				}
 
 				try
@@ -225,13 +223,11 @@ namespace SolFS
 				{
 					if (FileNamePtr != null) 
 					{
-						IntPtr FileNamePtrLocal = new System.IntPtr(FileNamePtr);
-						System.Runtime.InteropServices.Marshal.FreeBSTR (FileNamePtrLocal);
+						System.Runtime.InteropServices.Marshal.FreeBSTR (new System.IntPtr(FileNamePtr));
 					}
 					if (LogoPtr != null) 
 					{
-						IntPtr LogoPtrLocal = new System.IntPtr(LogoPtr);
-						System.Runtime.InteropServices.Marshal.FreeBSTR (LogoPtrLocal);
+						System.Runtime.InteropServices.Marshal.FreeBSTR (new System.IntPtr(LogoPtr));
 					}
 				}
 			}
@@ -624,11 +620,11 @@ namespace SolFS
 		{
 			CheckClosed();
 			CheckNotActive();
-			bool exists;
+			bool openExisting;
 			if (IsCB())
 			{
 				CheckCB();
-				exists = mode == StorageOpenMode.somOpenExisting;
+				openExisting = mode == StorageOpenMode.somOpenExisting;
 				if (mode == StorageOpenMode.somOpenAlways)
 				{
 					try
@@ -642,8 +638,8 @@ namespace SolFS
 				}
 			}
 			else
-				exists = (mode == StorageOpenMode.somOpenAlways && System.IO.File.Exists(m_FileName)) || mode == StorageOpenMode.somOpenExisting;
-			if (!exists)
+				openExisting = (mode == StorageOpenMode.somOpenAlways && System.IO.File.Exists(m_FileName)) || mode == StorageOpenMode.somOpenExisting;
+			if (!openExisting)
 			{
 				bool overwrite = mode != StorageOpenMode.somCreateNew;
 				if (IsCB())
@@ -773,8 +769,7 @@ namespace SolFS
 				fileNameLocal = null;
 				else
 				{
-					IntPtr fileNameLocalLocal = Marshal.StringToBSTR(fileName);
-					fileNameLocal = (ushort *)fileNameLocalLocal.ToPointer();
+					fileNameLocal = (ushort *)Marshal.StringToBSTR(fileName).ToPointer();
 				}
 				try
 				{
@@ -785,8 +780,7 @@ namespace SolFS
 				{
 					// Unlike SetFileAttributes, this frees without a null check, so a null
 					// fileName reaches FreeBSTR with a null pointer.
-					IntPtr fileNameLocalLocal = new System.IntPtr(fileNameLocal);
-					Marshal.FreeBSTR (fileNameLocalLocal);
+					Marshal.FreeBSTR (new System.IntPtr(fileNameLocal));
 				}
 			}
 		}
@@ -805,8 +799,7 @@ namespace SolFS
 				directoryLocal = null;
 				else
 				{
-					IntPtr directoryLocalLocal = Marshal.StringToBSTR(directory);
-					directoryLocal = (ushort *)directoryLocalLocal.ToPointer();
+					directoryLocal = (ushort *)Marshal.StringToBSTR(directory).ToPointer();
 				}
 				try
 				{
@@ -815,8 +808,7 @@ namespace SolFS
 				}
 				finally
 				{
-					IntPtr directoryLocalLocal = new System.IntPtr(directoryLocal);
-					Marshal.FreeBSTR (directoryLocalLocal);
+					Marshal.FreeBSTR (new System.IntPtr(directoryLocal));
 				}
 			}
 		}
@@ -834,8 +826,7 @@ namespace SolFS
 				directoryLocal = null;
 				else
 				{
-					IntPtr directoryLocalLocal = Marshal.StringToBSTR(directory);
-					directoryLocal = (ushort *)directoryLocalLocal.ToPointer();
+					directoryLocal = (ushort *)Marshal.StringToBSTR(directory).ToPointer();
 				}
 				try
 				{
@@ -844,8 +835,7 @@ namespace SolFS
 				}
 				finally
 				{
-					IntPtr directoryLocalLocal = new System.IntPtr(directoryLocal);
-					Marshal.FreeBSTR (directoryLocalLocal);
+					Marshal.FreeBSTR (new System.IntPtr(directoryLocal));
 				}
 			}
 		}
@@ -867,8 +857,7 @@ namespace SolFS
 				pathLocal = null;
 				else
 				{
-					IntPtr pathLocalLocal = Marshal.StringToBSTR(path);
-					pathLocal = (ushort *)pathLocalLocal.ToPointer();
+					pathLocal = (ushort *)Marshal.StringToBSTR(path).ToPointer();
 				}
 				try
 				{
@@ -877,8 +866,7 @@ namespace SolFS
 				}
 				finally
 				{
-					IntPtr pathLocalLocal = new System.IntPtr(pathLocal);
-					Marshal.FreeBSTR (pathLocalLocal);
+					Marshal.FreeBSTR (new System.IntPtr(pathLocal));
 				}
 			}
 		}
@@ -896,8 +884,7 @@ namespace SolFS
 				fileNameLocal = null;
 				else
 				{
-					IntPtr fileNameLocalLocal = Marshal.StringToBSTR(fileName);
-					fileNameLocal = (ushort *)fileNameLocalLocal.ToPointer();
+					fileNameLocal = (ushort *)Marshal.StringToBSTR(fileName).ToPointer();
 				}
 				try
 				{
@@ -908,8 +895,7 @@ namespace SolFS
 				{
 					if (fileNameLocal != null)
 					{
-						IntPtr fileNameLocalLocal = new System.IntPtr(fileNameLocal);
-						Marshal.FreeBSTR (fileNameLocalLocal);
+						Marshal.FreeBSTR (new System.IntPtr(fileNameLocal));
 					}
 				}
 			}
@@ -933,29 +919,26 @@ namespace SolFS
 				localTagData = (sbyte *) Module.malloc((uint)TagDataSize);
 				try 
 				{
-					IntPtr localTagDataLocal = new System.IntPtr(localTagData);
 					// Copies the unmanaged string to the (empty) allocated memory
-					Marshal.Copy (TagData, 0, localTagDataLocal, TagDataSize);
+					Marshal.Copy (TagData, 0, new System.IntPtr(localTagData), TagDataSize);
 
 					ushort *fileNameLocal;
 					if (fileName == null)
 					fileNameLocal = null;
 					else
 					{
-						IntPtr fileNameLocalLocal = Marshal.StringToBSTR(fileName);
-						fileNameLocal = (ushort *)fileNameLocalLocal.ToPointer();
+						fileNameLocal = (ushort *)Marshal.StringToBSTR(fileName).ToPointer();
 					}
 					try
 					{
 								// Call the import library
-					Module.CheckError(Module.StorageSetFileTag(m_Storage, fileNameLocal, (ushort)TagID, (void *)localTagData, (uint)TagDataSize));
+					Module.CheckError(Module.StorageSetFileTag(m_Storage, fileNameLocal, (ushort)TagID, localTagData, (uint)TagDataSize));
 					}
 					finally
 					{
 						if (fileNameLocal != null)
 						{
-							IntPtr fileNameLocalLocal = new System.IntPtr(fileNameLocal);
-							Marshal.FreeBSTR (fileNameLocalLocal);
+							Marshal.FreeBSTR (new System.IntPtr(fileNameLocal));
 						}
 					}
 				}
@@ -983,8 +966,7 @@ namespace SolFS
 				fileNameLocal = null;
 				else
 				{
-					IntPtr fileNameLocalLocal = Marshal.StringToBSTR(fileName);
-					fileNameLocal = (ushort *)fileNameLocalLocal.ToPointer();
+					fileNameLocal = (ushort *)Marshal.StringToBSTR(fileName).ToPointer();
 				}
 				try
 				{
@@ -994,8 +976,7 @@ namespace SolFS
 				{
 					if (fileNameLocal != null)
 					{
-						IntPtr fileNameLocalLocal = new System.IntPtr(fileNameLocal);
-						Marshal.FreeBSTR (fileNameLocalLocal);
+						Marshal.FreeBSTR (new System.IntPtr(fileNameLocal));
 					}
 				}
 			}
@@ -1015,26 +996,23 @@ namespace SolFS
 
 			unsafe
 			{
-				System.DateTime CorrectedDateTime = Value.ToUniversalTime();
-				double localValue = CorrectedDateTime.ToOADate();
+				double utcTime = Value.ToUniversalTime().ToOADate();
 
 				ushort *fileNameLocal;
 				if (fileName == null)
 				fileNameLocal = null;
 				else
 				{
-					IntPtr fileNameLocalLocal = Marshal.StringToBSTR(fileName);
-					fileNameLocal = (ushort *)fileNameLocalLocal.ToPointer();
+					fileNameLocal = (ushort *)Marshal.StringToBSTR(fileName).ToPointer();
 				}
 				try
 				{
 																// Call the import library
-			Module.CheckError(Module.StorageSetFileCreationTime(m_Storage, fileNameLocal, localValue));
+			Module.CheckError(Module.StorageSetFileCreationTime(m_Storage, fileNameLocal, utcTime));
 				}
 				finally
 				{
-					IntPtr fileNameLocalLocal = new System.IntPtr(fileNameLocal);
-					Marshal.FreeBSTR (fileNameLocalLocal);
+					Marshal.FreeBSTR (new System.IntPtr(fileNameLocal));
 				}
 			}
 		}
@@ -1049,26 +1027,23 @@ namespace SolFS
 
 			unsafe
 			{
-				System.DateTime CorrectedDateTime = Value.ToUniversalTime();
-				double localValue = CorrectedDateTime.ToOADate();
+				double utcTime = Value.ToUniversalTime().ToOADate();
 
 				ushort *fileNameLocal;
 				if (fileName == null)
 				fileNameLocal = null;
 				else
 				{
-					IntPtr fileNameLocalLocal = Marshal.StringToBSTR(fileName);
-					fileNameLocal = (ushort *)fileNameLocalLocal.ToPointer();
+					fileNameLocal = (ushort *)Marshal.StringToBSTR(fileName).ToPointer();
 				}
 				try
 				{
 																// Call the import library
-		Module.CheckError(Module.StorageSetFileModificationTime(m_Storage, fileNameLocal, localValue));
+		Module.CheckError(Module.StorageSetFileModificationTime(m_Storage, fileNameLocal, utcTime));
 				}
 				finally
 				{
-					IntPtr fileNameLocalLocal = new System.IntPtr(fileNameLocal);
-					Marshal.FreeBSTR (fileNameLocalLocal);
+					Marshal.FreeBSTR (new System.IntPtr(fileNameLocal));
 				}
 			}
 		}
@@ -1083,26 +1058,23 @@ namespace SolFS
 
 			unsafe
 			{
-				System.DateTime CorrectedDateTime = Value.ToUniversalTime();
-				double localValue = CorrectedDateTime.ToOADate();
+				double utcTime = Value.ToUniversalTime().ToOADate();
 
 				ushort *fileNameLocal;
 				if (fileName == null)
 				fileNameLocal = null;
 				else
 				{
-					IntPtr fileNameLocalLocal = Marshal.StringToBSTR(fileName);
-					fileNameLocal = (ushort *)fileNameLocalLocal.ToPointer();
+					fileNameLocal = (ushort *)Marshal.StringToBSTR(fileName).ToPointer();
 				}
 				try
 				{
 																// Call the import library
-		Module.CheckError(Module.StorageSetFileLastAccessTime(m_Storage, fileNameLocal, localValue));
+		Module.CheckError(Module.StorageSetFileLastAccessTime(m_Storage, fileNameLocal, utcTime));
 				}
 				finally
 				{
-					IntPtr fileNameLocalLocal = new System.IntPtr(fileNameLocal);
-					Marshal.FreeBSTR (fileNameLocalLocal);
+					Marshal.FreeBSTR (new System.IntPtr(fileNameLocal));
 				}
 			}
 		}
@@ -1563,8 +1535,7 @@ namespace SolFS
 								// Add the PathSeparator
 						System.Text.StringBuilder FileNameCalcBuilder = new System.Text.StringBuilder(fileName);
 						FileNameCalcBuilder.Append ((char)m_PathSeparator);
-						string FileNameCalc = FileNameCalcBuilder.ToString();
-						return FileNameCalc;
+						return FileNameCalcBuilder.ToString();
 				}
 				else
 				{
