@@ -24,7 +24,7 @@ internal partial class Module
         {
             for ( long size = ArenaSize; size >= ( 64L << 20 ); size >>= 1 )
             {
-                long at = ( long )mmap( ( IntPtr )hint, ( UIntPtr )( ulong )size, 3, 0x2 | 0x20 | 0x4000 | 0x100000, -1, IntPtr.Zero );
+                long at = ( long )mmap( ( IntPtr )hint, ( UIntPtr )size, 3, 0x2 | 0x20 | 0x4000 | 0x100000, -1, IntPtr.Zero );
                 if ( at == hint )
                 {
                     arenaBase = arenaTop = at;

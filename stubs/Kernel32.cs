@@ -102,7 +102,7 @@ internal partial class Module
         stream.Dispose();
         lock ( files )
         {
-            files[( int )( long )handle] = null;
+            files[( int )handle] = null;
         }
         return 1;
     }
