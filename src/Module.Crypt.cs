@@ -10,11 +10,11 @@ internal partial class Module
     unsafe static int TStorageMakeKey( StorageFileHandlerStruct *handler, ushort *password, uint passwordLength, byte *check )
     {
         StorageStruct *storage = ( StorageStruct * )handler->Storage;
-        if ( handler->Encryption > 3u )
+        if ( handler->Encryption > ( uint )SolFS.SolFSEncryption.ecAES256_HMAC256 )
         {
             return -24;
         }
-        if ( handler->Encryption == 2u && ( storage->HandlerFlags & 1u ) == 0u )
+        if ( handler->Encryption == ( uint )SolFS.SolFSEncryption.ecCustom256 && ( storage->HandlerFlags & 1u ) == 0u )
         {
             return -53;
         }
@@ -24,11 +24,11 @@ internal partial class Module
             handler->Key = ( int )malloc( 32u );
         }
         Marshal.Copy( key, 0, ( IntPtr )handler->Key, 32 );
-        if ( handler->Encryption == 2u )
+        if ( handler->Encryption == ( uint )SolFS.SolFSEncryption.ecCustom256 )
         {
             return HashCalculateCallback( storage->UserData, ( void * )handler->Key, 32u, check );
         }
-        Marshal.Copy( handler->Encryption == 3u ? HMACSHA256.HashData( key, key ) : SHA256.HashData( key ), 0, ( IntPtr )check, 32 );
+        Marshal.Copy( handler->Encryption == ( uint )SolFS.SolFSEncryption.ecAES256_HMAC256 ? HMACSHA256.HashData( key, key ) : SHA256.HashData( key ), 0, ( IntPtr )check, 32 );
         return 0;
     }
 
@@ -52,7 +52,7 @@ internal partial class Module
         if ( result == 0 )
         {
             byte *stored = TStorageFindTag( ( byte * )holder->Data, 2, 0u ) + 12;
-            if ( handler->Encryption == 2u )
+            if ( handler->Encryption == ( uint )SolFS.SolFSEncryption.ecCustom256 )
             {
                 result = HashValidateCallback( storage->UserData, ( void * )handler->Key, 32u, stored, &valid );
             }
@@ -74,7 +74,7 @@ internal partial class Module
         PageHolderStruct *holder = null;
         byte *check = stackalloc byte[32], tag;
         int result = handler->Encryption != 0u ? TStorageMakeKey( handler, password, passwordLength, check ) : 0;
-        if ( result == 0 && handler->Compression > 3u )
+        if ( result == 0 && handler->Compression > ( uint )SolFS.SolFSCompression.crZLib )
         {
             result = -24;
         }
@@ -116,7 +116,7 @@ internal partial class Module
     unsafe static int TStorageCrypt( StorageStruct *storage, StorageFileHandlerStruct *handler, byte *input, byte *output, uint objectId, uint sequence, sbyte encrypt )
     {
         int size = ( int )storage->PagePayload;
-        if ( handler->Encryption == 2u )
+        if ( handler->Encryption == ( uint )SolFS.SolFSEncryption.ecCustom256 )
         {
             memmove( output, input, ( uint )size );
             if ( ( storage->HandlerFlags & 1u ) == 0u )
@@ -227,7 +227,7 @@ internal partial class Module
         {
             memmove( ( void * )cluster->Data, packed, size = Math.Min( stored, size ) );
         }
-        else if ( result == 0 && handler->Compression == 2u )
+        else if ( result == 0 && handler->Compression == ( uint )SolFS.SolFSCompression.crCustom )
         {
             result = ( storage->HandlerFlags & 2u ) == 0u ? -53 : DataDecompressCallback( storage->UserData, ( sbyte * )packed, stored, ( sbyte * )cluster->Data, &size );
         }
@@ -252,14 +252,14 @@ internal partial class Module
         sbyte compressed = 0;
         int result = TStorageDataChainIO( handler, transaction, cluster->Key * 8ul, ( byte * )entry, 8u, 0, 0, null );
         entry[0] = TStorageOrder( storage, entry[0] );
-        if ( result == 0 && handler->Compression == 2u )
+        if ( result == 0 && handler->Compression == ( uint )SolFS.SolFSCompression.crCustom )
         {
             result = ( storage->HandlerFlags & 2u ) == 0u ? -53 : DataCompressCallback( storage->UserData, ( sbyte * )cluster->Data, size, ( sbyte * )packed, &stored, handler->Level );
             compressed = 1;
         }
         else if ( result == 0 )
         {
-            compressed = PackZLib( storage, ( sbyte * )cluster->Data, size, ( sbyte * )packed, &stored, handler->Compression == 1u ? uint.MaxValue : handler->Level );
+            compressed = PackZLib( storage, ( sbyte * )cluster->Data, size, ( sbyte * )packed, &stored, handler->Compression == ( uint )SolFS.SolFSCompression.crDefault ? uint.MaxValue : handler->Level );
         }
         if ( compressed == 0 || stored >= size )
         {

@@ -342,7 +342,7 @@ internal partial class Module
         {
             result = TStorageCheckPassword( created, password, passwordLength );
         }
-        if ( result == 0 && created->Compression == 2u && ( storage->HandlerFlags & 2u ) == 0u )
+        if ( result == 0 && created->Compression == ( uint )SolFS.SolFSCompression.crCustom && ( storage->HandlerFlags & 2u ) == 0u )
         {
             result = -53;
         }
